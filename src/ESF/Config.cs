@@ -5,6 +5,7 @@ using RiskOfOptions.Options;
 using RoR2;
 using UnityEngine;
 using Lanrania;
+using RoO = Lanrania.RoO;
 
 namespace ESF
 {

@@ -6,6 +6,7 @@ using Unity.Jobs;
 using UnityEngine;
 using UnityEngine.Networking;
 using UnityEngine.UI;
+using FuelType = ESF.FuelSkillDef.FuelProviderType;
 
 namespace ESF.Components
 {
@@ -70,17 +71,17 @@ namespace ESF.Components
 
                 // The recharge skill decides regen and readiness; if several are present, the last
                 // one wins and their intervals add up.
-                if ((fuelSkillDef.fuelType & FuelType.Recharge) > 0)
+                if ((fuelSkillDef.fuelType & FuelType.Base) > 0)
                 {
                     newRecharge += fuelSkillDef.GetRechargeInterval(skill);
                     newAssignedSkill = skill;
                 }
 
-                if ((fuelSkillDef.fuelType & FuelType.Tanks) > 0)
+                if ((fuelSkillDef.fuelType & FuelType.CapacityAllStock) > 0)
                 {
                     newBonusCapacity += skill.maxStock;
                 }
-                else if ((fuelSkillDef.fuelType & FuelType.Crystal) > 0)
+                else if ((fuelSkillDef.fuelType & FuelType.CapacityBonusOnly) > 0)
                 {
                     // Crystal adds only 0.6 per stock after the first; it is skipped when the
                     // skill also has the Tanks flag.

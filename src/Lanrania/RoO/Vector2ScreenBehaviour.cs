@@ -32,6 +32,7 @@ namespace Lanrania.RoO
         private ConfigEntry<bool>? toggleEntry => option.toggleEntry;
         private ConfigEntry<int>? fontSizeEntry => option.fontSizeEntry;
         private ConfigEntry<float>? scaleEntry => option.scaleEntry;
+        private Vector2ScreenOption.DotInfo dotinfo => option.dotInfo;
 
         private bool boxState;
 
