@@ -129,9 +129,7 @@ namespace ESF
 
             ParticleSystemRenderer renderer = ScytheLaserFire.hitEffectPrefab.transform.Find("Particles/HitFlash").GetComponent<ParticleSystemRenderer>();
             ParticleSystem.ColorOverLifetimeModule module = renderer.GetComponent<ParticleSystem>().colorOverLifetime;
-            // Color takes 0-1 floats, so these 0-255 values get pushed to full intensity, with
-            // alpha 0.
-            module.color = new(new Color(161, 0, 143), new Color(114, 0, 200));
+            module.color = new(new Color32(161, 0, 143, 255), new Color32(114, 0, 200, 255));
             // Copies the material so the boost settings do not touch the base hitspark's shared
             // material.
             renderer.material = new(renderer.material);

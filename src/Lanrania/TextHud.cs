@@ -133,8 +133,9 @@ namespace Lanrania
 
             textMesh = objhud.AddComponent<HGTextMeshProUGUI>();
             textMesh.fontSizeMin = 6;
-            // A value of 0 passes this check here, but FontSize_Changed ignores 0.
-            if (fontSize >= 0)
+            // 0, like the -1 of a missing entry, keeps the component's own size, as FontSize_Changed
+            // does.
+            if (fontSize > 0)
                 textMesh.fontSize = fontSize;
             textMesh.outlineColor = Color.black;
             textMesh.enableWordWrapping = false;

@@ -76,6 +76,7 @@ namespace RoR2
     public struct SerializedValue
     {
         public UnityEngine.Object objectValue;
+        public string stringValue;
     }
 
     [Serializable]
@@ -91,7 +92,7 @@ namespace RoR2
         public SerializedField[] serializedFields;
     }
 
-    /// <summary>The values that a state's fields take when the state is made.</summary>
+    /// <summary>The values that a state's fields, its static ones too, take when the state is made.</summary>
     public class EntityStateConfiguration : ScriptableObject
     {
         public Type targetType;
@@ -107,7 +108,11 @@ namespace RoR2
             var state = (EntityState)Activator.CreateInstance(stateType, true);
             foreach (var config in configurations.Where(c => c.targetType == stateType))
                 foreach (var field in config.serializedFieldsCollection.serializedFields)
-                    stateType.GetField(field.fieldName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.SetValue(state, field.fieldValue.objectValue);
+                {
+                    var info = stateType.GetField(field.fieldName, BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
+                    info?.SetValue(state, field.fieldValue.objectValue
+                        ?? Convert.ChangeType(field.fieldValue.stringValue, info.FieldType, System.Globalization.CultureInfo.InvariantCulture));
+                }
             return state;
         }
     }
@@ -130,14 +135,15 @@ namespace RoR2
         public List<string> userArgs;
     }
 
-    /// <summary>Runs a [ConCommand] method of any loaded assembly by its name.</summary>
+    /// <summary>Runs a [ConCommand] method of a loaded plug-in by its name.</summary>
     public class Console
     {
         public static readonly Console instance = new();
         public void SubmitCmd(string cmd)
         {
             var words = cmd.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-            var method = AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.IsDynamic).SelectMany(a => a.GetTypes())
+            var plugins = BepInEx.Bootstrap.Chainloader.PluginInfos.Values.Select(p => p.Location).ToHashSet();
+            var method = AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.IsDynamic && plugins.Contains(a.Location)).SelectMany(a => a.GetTypes())
                 .SelectMany(t => t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
                 .FirstOrDefault(m => m.GetCustomAttribute<ConCommand>()?.commandName == words[0]);
             if (method == null) Debug.Log($"\"{words[0]}\" is not a recognized ConCommand or ConVar.");

@@ -167,9 +167,8 @@ namespace ESF.Components
 
             if (overlayInstance)
             {
-                // Division by zero when fuelMax is 0 gives NaN or infinity before it reaches the
-                // fill amount.
-                var EnergyBarValue = fuelCurrent / fuelMax;
+                // With no capacity (fuelMax 0) the bar shows empty instead of dividing by zero.
+                var EnergyBarValue = fuelMax > 0 ? fuelCurrent / fuelMax : 0f;
                 frontImage.fillAmount = EnergyBarValue;
                 frontImage.color = assignedSkillSlot?.IsReady() ?? false ? barActiveColor : barInactiveColor;
 

@@ -66,7 +66,7 @@ namespace ESF.Components
 				}
 				else
 				{
-					if (TryGetComponent(out KccBodyMover mover))
+					if (owner.TryGetComponent(out KccBodyMover mover))
 						rigidbody.velocity = mover.Velocity;
 				}
 			}

@@ -84,9 +84,8 @@ namespace ESF.EntityStates {
 			base.FixedUpdate();
 			timer += Time.fixedDeltaTime;
 			if (timer >= interval && attacksLeft > 0) {
-				// Several shots may fall due in one tick; the excess beyond the count can drive
-				// attacksLeft below zero, which the exit test allows.
-				int shotCount = (int)(timer / interval);
+				// Several shots may fall due in one tick; no more than the shots left are fired.
+				int shotCount = System.Math.Min((int)(timer / interval), attacksLeft);
 				timer -= shotCount * interval;
 				attacksLeft -= shotCount;
 				Fire((uint)shotCount);

@@ -1,0 +1,153 @@
+// Test helpers: the mod started once as its hosts start it, and ESF bodies built as the game
+// spawns them.
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using BepInEx;
+using BepInEx.Bootstrap;
+using ESF;
+using ESF.Components;
+using RiskOfOptions.Components.Options;
+using RoR2;
+using RoR2.Skills;
+using RoR2.UI;
+using TMPro;
+using UnityEngine;
+using UnityEngine.AddressableAssets;
+using UnityEngine.Networking;
+using UnityEngine.UI;
+using Xunit;
+using static GameHost;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+static class Mod
+{
+    public static readonly Plugin plugin;
+
+    /// <summary>The loader (with Risk of Options listed) and the game, once for all tests.</summary>
+    static Mod()
+    {
+        Paths.ConfigPath = Path.Combine(Path.GetTempPath(), "esf-tests-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(Path.Combine(pluginFolder, "Assets"));
+        Chainloader.PluginInfos["com.rune580.riskofoptions"] = new PluginInfo();
+        RegisterOptionsWindow();
+        plugin = StartLoader();
+        RegisterGameAssets();
+        LoadContent();
+    }
+
+    public static void Start() => Clear();
+
+    /// <summary>Destroys what earlier tests left in the scene.</summary>
+    public static void Clear()
+    {
+        foreach (var root in UnityEngine.Object.FindObjectsOfType<Transform>().Where(t => !t.parent && t.gameObject != plugin.gameObject))
+            UnityEngine.Object.Destroy(root.gameObject);
+        NetworkServer.active = NetworkClient.active = true;
+        Input.held.Clear();
+    }
+
+    public static T Field<T>(object target, string name)
+        => (T)target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(target);
+
+    public static void Set(object target, string name, object value)
+        => target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).SetValue(target, value);
+
+    static void RegisterOptionsWindow()
+    {
+        var bools = Prefab("SettingsEntryButton, Bool", typeof(CarouselController));
+        bools.GetComponent<CarouselController>().choices = new[] { new CarouselController.Choice { customSprite = new Sprite { name = "off" } }, new CarouselController.Choice { customSprite = new Sprite { name = "on" } } };
+        Addressables.assets["RoR2/Base/UI/SettingsEntryButton, Bool.prefab"] = bools;
+        var window = Prefab("TextHud Screen", typeof(ChildLocator), typeof(RooEscapeRouter));
+        var pairs = new[] { "PositionDot", "PositionRect", "Size", "ToggleParent", "ToggleText" }.Select(n => Child(window, n, typeof(RectTransform)))
+            .Concat(new[] { "Apply", "Cancel", "Default", "Toggle" }.Select(n => Child(window, n, typeof(HGButton))))
+            .Append(Child(window, "ToggleBox", typeof(Image))).Append(Child(window, "PositionX")).Append(Child(window, "PositionY")).ToList();
+        foreach (var row in new[] { "PositionX", "PositionY", "Size" })
+        {
+            var parent = pairs.First(p => p.name == row);
+            Child(parent, "Slider", typeof(Slider));
+            Child(parent, "Input", typeof(TMP_InputField));
+        }
+        window.GetComponent<ChildLocator>().transformPairs = pairs.Select(p => new ChildLocator.NameTransformPair { name = p.name, transform = p.transform }).ToArray();
+        new AssetBundle(Path.Combine(pluginFolder, "Assets", "lanrania"), window);
+    }
+
+    public static GameObject Active(GameObject prefab)
+    {
+        prefab.transform.SetParent(null);
+        prefab.SetActive(true);
+        return prefab;
+    }
+
+    public static FuelSkillDef FuelSkill(FuelSkillDef.FuelProviderType type, float recharge = 4f, int stock = 1, float cost = 1f, float threshold = 1f, Type state = null)
+        => new() { fuelType = type, baseRechargeInterval = recharge, baseMaxStock = stock, activationCost = cost, thresholdMult = threshold, requiredStock = 0, stockToConsume = 0, activationState = state };
+
+    /// <summary>An ESF body as the game spawns it: controller, motor, input, fuel, four skill
+    /// slots on a "Weapon" state machine, a player's master and a model with its skin.</summary>
+    public static ESFController Body(bool player = true, params SkillDef[] skills)
+    {
+        var master = new GameObject("Master");
+        master.AddComponent<CharacterMaster>();
+        master.AddComponent<Inventory>();
+        if (player) master.AddComponent<PlayerCharacterMasterController>();
+        var go = new GameObject("ESFBody");
+        go.SetActive(false);
+        go.AddComponent<NetworkIdentity>();
+        go.AddComponent<CharacterBody>().master = master.GetComponent<CharacterMaster>();
+        go.AddComponent<HealthComponent>();
+        go.AddComponent<TeamComponent>().teamIndex = TeamIndex.Player;
+        go.AddComponent<Collider>();
+        go.AddComponent<SfxLocator>();
+        go.AddComponent<CameraTargetParams>();
+        go.AddComponent<CharacterNetworkTransform>();
+        var machine = go.AddComponent<EntityStateMachine>();
+        var slots = Enumerable.Range(0, 4).Select(_ => go.AddComponent<GenericSkill>()).ToArray();
+        var model = Child(go, "Model", typeof(CharacterModel), typeof(HurtBoxGroup), typeof(ChildLocator));
+        var main = Child(model, "MainHurtBox", typeof(HurtBox), typeof(Collider)).GetComponent<HurtBox>();
+        var group = model.GetComponent<HurtBoxGroup>();
+        group.hurtBoxes = new[] { main, Child(model, "OldHurtBox", typeof(HurtBox)).GetComponent<HurtBox>() };
+        group.mainHurtBox = main;
+        var muzzle = Child(model, "Muzzle");
+        var bay = Child(model, "BombBay");
+        bay.transform.localPosition = new Vector3(0, -1, 0);
+        model.GetComponent<ChildLocator>().transformPairs = new[] { ("Muzzle", muzzle), ("BombBay", bay) }
+            .Select(p => new ChildLocator.NameTransformPair { name = p.Item1, transform = p.Item2.transform }).ToArray();
+        go.AddComponent<ModelLocator>().modelTransform = model.transform;
+        var controller = go.AddComponent<ESFController>();
+        var fuel = go.AddComponent<ESFFuel>();
+        var overlay = Prefab("FuelBar", typeof(RectTransform), typeof(ChildLocator));
+        overlay.GetComponent<ChildLocator>().transformPairs = new[] { new ChildLocator.NameTransformPair { name = "Front", transform = Child(overlay, "Front", typeof(Image)).transform } };
+        Set(fuel, "overlayPrefab", overlay);
+        Set(fuel, "barWidth", 100f);
+        Set(fuel, "barHeight", 10f);
+        Set(fuel, "barActiveColor", new Color(0, 1, 0));
+        Set(fuel, "barInactiveColor", new Color(1, 0, 0));
+
+        var hurtboxes = Prefab("SkinHurtBoxes", typeof(HurtBoxGroup));
+        hurtboxes.GetComponent<HurtBoxGroup>().hurtBoxes = new[] { "Wing", "Tail" }.Select(n => Child(hurtboxes, n, typeof(HurtBox), typeof(Collider)).GetComponent<HurtBox>()).ToArray();
+        var surface = Prefab("Surface", typeof(MeshCollider));
+        surface.GetComponent<MeshCollider>().sharedMesh = new Mesh { name = "hull" };
+        var skinType = typeof(ESFController).GetNestedType("ESFSkinParams", BindingFlags.NonPublic);
+        var skin = Activator.CreateInstance(skinType);
+        foreach (var (field, value) in new (string, object)[] {
+            ("leftThrusters", new[] { Child(model, "ThrusterL").transform }), ("rightThrusters", new[] { Child(model, "ThrusterR").transform }),
+            ("surface", surface), ("hurtboxGroup", hurtboxes), ("muzzleName", "Muzzle"), ("deathSound", "esf_death"),
+            ("boostSound", "esf_boost"), ("boostSoundStop", "esf_boost_stop") })
+            skinType.GetField(field).SetValue(skin, value);
+        var skins = Array.CreateInstance(skinType, 1);
+        skins.SetValue(skin, 0);
+        Set(controller, "skinParams", skins);
+        controller.firstPersonPivot = Child(go, "FirstPersonPivot").transform;
+        controller.thirdPersonPivot = Child(go, "ThirdPersonPivot").transform;
+        go.SetActive(true);
+        go.GetComponent<Rigidbody>().useGravity = true;
+        for (int i = 0; i < skills.Length; i++)
+        {
+            slots[i].stateMachine = machine;
+            slots[i].skillDef = skills[i];
+        }
+        return controller;
+    }
+}
