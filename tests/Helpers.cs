@@ -17,6 +17,7 @@ using UnityEngine;
 using UnityEngine.AddressableAssets;
 using UnityEngine.Networking;
 using UnityEngine.UI;
+using Lanrania;
 using Xunit;
 using static GameHost;
 
@@ -74,6 +75,23 @@ static class Mod
         new AssetBundle(Path.Combine(pluginFolder, "Assets", "lanrania"), window);
     }
 
+    /// <summary>The game's HUD, targeting the given body.</summary>
+    public static HUD Hud(GameObject target)
+    {
+        var go = new GameObject("HUD");
+        go.SetActive(false);
+        var hud = go.AddComponent<HUD>();
+        hud.mainUIPanel = new GameObject("MainPanel");
+        hud.mainUIPanel.AddComponent<RectTransform>().anchorMax = Vector2.one;
+        hud.mainUIPanel.transform.SetParent(go.transform);
+        go.AddComponent<ChildLocator>().transformPairs = new[] { new ChildLocator.NameTransformPair { name = "CrosshairExtras", transform = hud.mainUIPanel.transform } };
+        go.SetActive(true);
+        hud.targetBodyObject = target;
+        return hud;
+    }
+
+    public static string Text(TextHud textHud) => Field<GameObject>(textHud, "objhud")?.GetComponent<TMPro.TextMeshProUGUI>().text;
+
     public static GameObject Active(GameObject prefab)
     {
         prefab.transform.SetParent(null);
@@ -95,7 +113,9 @@ static class Mod
         var go = new GameObject("ESFBody");
         go.SetActive(false);
         go.AddComponent<NetworkIdentity>();
-        go.AddComponent<CharacterBody>().master = master.GetComponent<CharacterMaster>();
+        var body = go.AddComponent<CharacterBody>();
+        body.master = master.GetComponent<CharacterMaster>();
+        body.bodyIndex = Plugin.bodyIndex;
         go.AddComponent<HealthComponent>();
         go.AddComponent<TeamComponent>().teamIndex = TeamIndex.Player;
         go.AddComponent<Collider>();
