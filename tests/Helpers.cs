@@ -90,7 +90,8 @@ static class Mod
         return hud;
     }
 
-    public static string Text(TextHud textHud) => Field<GameObject>(textHud, "objhud")?.GetComponent<TMPro.TextMeshProUGUI>().text;
+    public static TMPro.TextMeshProUGUI TextMesh(TextHud textHud) => Field<GameObject>(textHud, "objhud") is GameObject go && go ? go.GetComponent<TMPro.TextMeshProUGUI>() : null;
+    public static string Text(TextHud textHud) => TextMesh(textHud)?.text;
 
     public static GameObject Active(GameObject prefab)
     {
@@ -161,8 +162,10 @@ static class Mod
         Set(controller, "skinParams", skins);
         controller.firstPersonPivot = Child(go, "FirstPersonPivot").transform;
         controller.thirdPersonPivot = Child(go, "ThirdPersonPivot").transform;
+        var rigidbody = go.GetComponent<Rigidbody>();
+        rigidbody.mass = 100f;
+        rigidbody.inertiaTensor = new Vector3(100f, 100f, 100f);
         go.SetActive(true);
-        go.GetComponent<Rigidbody>().useGravity = true;
         for (int i = 0; i < skills.Length; i++)
         {
             slots[i].stateMachine = machine;
