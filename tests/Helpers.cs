@@ -100,6 +100,14 @@ static class Mod
         return prefab;
     }
 
+    /// <summary>What the bundle's state configuration gives the state's fields.</summary>
+    public static void Configure(Type state, params (string field, object value)[] fields)
+        => EntityStateCatalog.configurations.Add(new EntityStateConfiguration
+        {
+            targetType = state,
+            serializedFieldsCollection = new() { serializedFields = fields.Select(f => new SerializedField { fieldName = f.field, fieldValue = f.value is UnityEngine.Object o ? new SerializedValue { objectValue = o } : new SerializedValue { stringValue = Convert.ToString(f.value, System.Globalization.CultureInfo.InvariantCulture) } }).ToArray() },
+        });
+
     public static FuelSkillDef FuelSkill(FuelSkillDef.FuelProviderType type, float recharge = 4f, int stock = 1, float cost = 1f, float threshold = 1f, Type state = null)
         => new() { fuelType = type, baseRechargeInterval = recharge, baseMaxStock = stock, activationCost = cost, thresholdMult = threshold, requiredStock = 0, stockToConsume = 0, activationState = state };
 

@@ -77,15 +77,23 @@ public class StartTests
         bool moved = false;
         Mod.plugin.Config.Bind("ESF Text", "Position", Vector2.zero).SettingChanged += (_, _) => moved = true;
         string path = Mod.plugin.Config.ConfigFilePath;
-        string text = Regex.Replace(File.ReadAllText(path), @"maxForward = .*", "maxForward = 200");
+        string original = File.ReadAllText(path);
+        string text = Regex.Replace(original, @"maxForward = .*", "maxForward = 200");
         File.WriteAllText(path, Regex.Replace(text, @"(\[ESF Text\][^\[]*Position = ).*", "${1}123, 45"));
+        try
+        {
+            RoR2.Console.instance.SubmitCmd("esf_reloadconfig");
 
-        RoR2.Console.instance.SubmitCmd("esf_reloadconfig");
-
-        Assert.Equal(200f, (float)maxForward);
-        Assert.Equal(new Vector2(123, 45), ESFController.textHud.position);
-        Assert.True(moved);
-        Assert.Equal("Reloaded ESF config", Debug.messages.Last());
+            Assert.Equal(200f, (float)maxForward);
+            Assert.Equal(new Vector2(123, 45), ESFController.textHud.position);
+            Assert.True(moved);
+            Assert.Equal("Reloaded ESF config", Debug.messages.Last());
+        }
+        finally
+        {
+            File.WriteAllText(path, original);
+            Mod.plugin.Config.Reload();
+        }
     }
 
     [Fact]

@@ -101,7 +101,7 @@ namespace RoR2
 
     public static class EntityStateCatalog
     {
-        internal static readonly List<EntityStateConfiguration> configurations = new();
+        public static readonly List<EntityStateConfiguration> configurations = new();
 
         public static EntityState InstantiateState(Type stateType)
         {
