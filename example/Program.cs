@@ -71,8 +71,8 @@ public static class GameHost
         pack.effectDefs = new[] { scythe };
         pack.projectilePrefabs = new[]
         {
-            Prefab("VelocityBomb", typeof(UnityEngine.Networking.NetworkIdentity), typeof(ProjectileController), esf.GetType("ESF.Components.VelocityBomb")),
-            Prefab("Esf_HornetProjectile", typeof(UnityEngine.Networking.NetworkIdentity), typeof(ProjectileController), typeof(ProjectileDamage), typeof(Rigidbody), esf.GetType("ESF.Components.HornetMissile")),
+            Prefab("VelocityBomb", typeof(UnityEngine.Networking.NetworkIdentity), typeof(ProjectileController), typeof(TeamFilter), typeof(Collider), esf.GetType("ESF.Components.VelocityBomb")),
+            Prefab("Esf_HornetProjectile", typeof(UnityEngine.Networking.NetworkIdentity), typeof(ProjectileController), typeof(TeamFilter), typeof(ProjectileDamage), typeof(Rigidbody), esf.GetType("ESF.Components.HornetMissile")),
         };
         new AssetBundle(Path.Combine(pluginFolder, "Assets", "esfassets"), pack, new Material((Shader)null) { name = "matPhaseJump-Stubbed" }, new Sprite { name = "ESFIcon" });
     }

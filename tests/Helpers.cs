@@ -138,6 +138,7 @@ static class Mod
         var group = model.GetComponent<HurtBoxGroup>();
         group.hurtBoxes = new[] { main, Child(model, "OldHurtBox", typeof(HurtBox)).GetComponent<HurtBox>() };
         group.mainHurtBox = main;
+        main.healthComponent = go.GetComponent<HealthComponent>();
         var muzzle = Child(model, "Muzzle");
         var bay = Child(model, "BombBay");
         bay.transform.localPosition = new Vector3(0, -1, 0);
