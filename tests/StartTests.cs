@@ -32,7 +32,9 @@ public class StartTests
         Assert.Equal(BodyCatalog.FindBodyIndex("ESFBody"), Plugin.bodyIndex);
         Assert.NotEqual(BodyIndex.None, Plugin.bodyIndex);
         Assert.Contains(Debug.messages, m => m.EndsWith("Missing ESF.Bursted.dll"));
-        Assert.Equal(2, ModSettingsManager.options.OfType<RiskOfOptions.Options.GenericButtonOption>().Count(o => o.buttonText == "Open"));
+        var options = ModSettingsManager.options.Select(o => o.name).ToList();
+        Assert.Contains("ESF Text text", options);
+        Assert.Contains("Out of Bounds text", options);
     }
 
     [Fact]
