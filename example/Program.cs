@@ -97,6 +97,7 @@ public static class Program
         var body = pack.bodyPrefabs.Find("ESFBody").GetComponent<CharacterBody>();
         Console.WriteLine($"Content pack: {pack.identifier}, body {body.name} (index {body.bodyIndex}), crosshair {body._defaultCrosshairPrefab.name}");
         Console.WriteLine("Effect defs: " + string.Join(", ", pack.effectDefs.Select(e => e.name)));
-        Console.WriteLine("Errors logged: " + Debug.messages.Count(m => m.Contains("Error")));
+        foreach (var error in Debug.messages.Where(m => m.StartsWith("[Error")))
+            Console.WriteLine("Logged: " + error);
     }
 }

@@ -75,8 +75,6 @@ namespace RoR2
         public float health = 100f;
         public bool isInFrozenState;
         public readonly List<DamageInfo> damageTaken = new();
-        public CharacterBody body => GetComponent<CharacterBody>();
-        public bool alive => health > 0f;
         public void TakeDamage(DamageInfo damageInfo)
         {
             damageTaken.Add(damageInfo);
@@ -101,7 +99,7 @@ namespace RoR2
 
         public Vector3 aimDirection = Vector3.forward, moveVector;
         public Vector2 rawMoveData;
-        public ButtonState jump, skill1, skill2, skill3, skill4, sprint;
+        public ButtonState jump, skill1, skill2, skill3, skill4;
         public Vector3 aimOrigin => transform.position;
         public Ray GetAimRay() => new(aimOrigin, aimDirection);
     }

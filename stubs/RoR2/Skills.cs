@@ -18,7 +18,6 @@ namespace RoR2.Skills
         public class BaseSkillInstanceData { }
 
         public Type activationState;
-        public string activationStateMachineName = "Weapon";
         public InterruptPriority interruptPriority = InterruptPriority.Skill;
         public float baseRechargeInterval = 1f;
         public int baseMaxStock = 1, requiredStock = 1, stockToConsume = 1;
@@ -44,7 +43,6 @@ namespace RoR2
     public class GenericSkill : MonoBehaviour
     {
         SkillDef _skillDef;
-        public string skillName;
         public int stock, bonusStockFromBody;
         public float cooldownScale = 1f, flatCooldownReduction;
         public SkillDef.BaseSkillInstanceData skillInstanceData;
@@ -97,7 +95,6 @@ namespace RoR2
 
     public class EntityStateMachine : MonoBehaviour
     {
-        public string customName;
         public Type mainStateType = typeof(Idle);
         public EntityState state { get; private set; }
         EntityState nextState;

@@ -9,7 +9,6 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
     public struct AsyncOperationHandle<T>
     {
         public T Result { get; internal set; }
-        public bool IsDone => true;
         public event Action<AsyncOperationHandle<T>> Completed
         {
             add => value(this);
