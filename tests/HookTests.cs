@@ -81,6 +81,10 @@ public class HookTests
         other.AddComponent<CharacterBody>();
         var otherCollider = other.AddComponent<Collider>();
         other.transform.position = new Vector3(0, 0, 500);
+        Physics.IgnoreLayerCollision(0, 0);
+        exit.OnTrigger(false, otherCollider);
+        Assert.Equal(0, other.transform.position.y);
+        Physics.IgnoreLayerCollision(0, 0, false);
         exit.OnTrigger(false, otherCollider);
         Assert.Equal(10, other.transform.position.y);
     }

@@ -69,6 +69,8 @@ public class StartTests
         Assert.Equal(0.006f, shockwave.transform.Find("Sphere").GetComponent<ParticleSystem>().sizeOverLifetime.size.curve.keys[1].time);
         Assert.Equal("lanrania_esf_explo_blast_small", pack.projectilePrefabs.Find("Esf_HornetProjectile").GetComponent<HornetMissile>().explosion_effect.GetComponent<EffectComponent>().soundName);
         Assert.Equal(new[] { "TracerScythe", "ESF Tracer", "AirHammerExplosion", "Saron HitEffect", "VelocityBombShockwave", "HornetExplosion" }, pack.effectDefs.Select(e => e.name));
+        var phase = AssetBundle.LoadFromFile(Path.Combine(GameHost.pluginFolder, "Assets", "esfassets")).LoadAsset<Material>("matPhaseJump-Stubbed");
+        Assert.Same(Addressables.assets["RoR2/Base/Shaders/HGIntersectionCloudRemap.shader"], phase.shader);
         Assert.Equal("ESFIcon", ModSettingsManager.icon.name);
     }
 
