@@ -93,13 +93,6 @@ static class Mod
     public static TMPro.TextMeshProUGUI TextMesh(TextHud textHud) => Field<GameObject>(textHud, "objhud") is GameObject go && go ? go.GetComponent<TMPro.TextMeshProUGUI>() : null;
     public static string Text(TextHud textHud) => TextMesh(textHud)?.text;
 
-    public static GameObject Active(GameObject prefab)
-    {
-        prefab.transform.SetParent(null);
-        prefab.SetActive(true);
-        return prefab;
-    }
-
     /// <summary>What the bundle's state configuration gives the state's fields.</summary>
     public static void Configure(Type state, params (string field, object value)[] fields)
         => EntityStateCatalog.configurations.Add(new EntityStateConfiguration

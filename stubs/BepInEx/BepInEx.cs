@@ -139,9 +139,9 @@ namespace BepInEx.Configuration
         public void SetSerializedValue(string text)
         {
             var type = BoxedValue.GetType();
-            float[] floats() => text.Split(',').Select(p => float.Parse(p, CultureInfo.InvariantCulture)).ToArray();
-            BoxedValue = type == typeof(Vector2) ? new Vector2(floats()[0], floats()[1])
-                : type == typeof(Vector3) ? new Vector3(floats()[0], floats()[1], floats()[2])
+            float[] f = type == typeof(Vector2) || type == typeof(Vector3) ? text.Split(',').Select(p => float.Parse(p, CultureInfo.InvariantCulture)).ToArray() : null;
+            BoxedValue = type == typeof(Vector2) ? new Vector2(f[0], f[1])
+                : type == typeof(Vector3) ? new Vector3(f[0], f[1], f[2])
                 : type == typeof(KeyboardShortcut) ? KeyboardShortcut.Deserialize(text)
                 : type.IsEnum ? Enum.Parse(type, text)
                 : Convert.ChangeType(text, type, CultureInfo.InvariantCulture);

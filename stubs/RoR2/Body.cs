@@ -258,7 +258,7 @@ namespace RoR2
         public bool IsPointInsideMapZone(Vector3 point)
         {
             var box = GetComponent<Collider>();
-            Vector3 min = transform.position + box.center - box.size / 2f, max = transform.position + box.center + box.size / 2f;
+            Vector3 min = box.min, max = box.max;
             return point.x >= min.x && point.x <= max.x && point.y >= min.y && point.y <= max.y && point.z >= min.z && point.z <= max.z;
         }
 

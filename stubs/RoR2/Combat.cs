@@ -106,14 +106,10 @@ namespace RoR2
             for (uint i = 0; i < bulletCount; i++)
             {
                 if (tracerEffectPrefab) EffectManager.SpawnEffect(tracerEffectPrefab, new EffectData { origin = origin + aimVector.normalized * maxDistance }, true);
-                var hits = new List<BulletHit>();
-                foreach (var collider in UnityEngine.Object.FindObjectsOfType<Collider>())
-                    if (collider.enabled && collider.gameObject.activeInHierarchy && !collider.transform.IsChildOf(owner.transform)
-                        && Physics.Slab(origin, aimVector.normalized, collider.min, collider.max, out float t) && t <= maxDistance)
-                        hits.Add(new BulletHit { collider = collider, distance = t, point = origin + aimVector.normalized * t, hitHurtBox = collider.GetComponent<HurtBox>() });
-                foreach (var hit in hits.OrderBy(h => h.distance).ToList())
+                foreach (var hit in Physics.RaycastAll(origin, aimVector, maxDistance, ~0))
                 {
-                    var hitInfo = hit;
+                    if (hit.collider.transform.IsChildOf(owner.transform)) continue;
+                    var hitInfo = new BulletHit { collider = hit.collider, distance = hit.distance, point = hit.point, hitHurtBox = hit.collider.GetComponent<HurtBox>() };
                     if (hitEffectPrefab) EffectManager.SimpleEffect(hitEffectPrefab, hit.point, Quaternion.identity, true);
                     if (!(hitCallback ?? DefaultHitCallback)(this, ref hitInfo)) break;
                 }

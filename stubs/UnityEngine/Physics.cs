@@ -104,7 +104,7 @@ namespace UnityEngine
             {
                 Vector3 half = own.size / 2f, origin = own.transform.position + own.center;
                 foreach (var other in Physics.Colliders(~0))
-                    if (other.gameObject != gameObject && !Physics.ignoredPairs.Contains((own, other)) && !Physics.ignoredPairs.Contains((other, own))
+                    if (other.gameObject != gameObject && !Physics.GetIgnoreCollision(own, other)
                         && !Physics.GetIgnoreLayerCollision(gameObject.layer, other.gameObject.layer)
                         && Physics.Slab(origin, direction.normalized, other.min - half, other.max + half, out float t) && t <= maxDistance)
                         hits.Add(new RaycastHit { collider = other, distance = t, point = origin + direction.normalized * t });
@@ -124,7 +124,7 @@ namespace UnityEngine
     {
         public static Vector3 gravity = new(0f, -9.81f, 0f);
         static readonly HashSet<(int, int)> ignoredLayers = new();
-        internal static readonly HashSet<(Collider, Collider)> ignoredPairs = new();
+        static readonly HashSet<(Collider, Collider)> ignoredPairs = new();
 
         internal static IEnumerable<Collider> Colliders(int mask) => Host.live.OfType<Collider>()
             .Where(c => !c.destroyed && c.enabled && c.gameObject.activeInHierarchy && (mask & (1 << c.gameObject.layer)) != 0);
@@ -148,14 +148,22 @@ namespace UnityEngine
             return tMin > 0f && tMin <= tMax;
         }
 
+        /// <summary>Every collider on the mask that the ray meets within the distance, nearest first.</summary>
+        internal static List<RaycastHit> RaycastAll(Vector3 origin, Vector3 direction, float maxDistance, int layerMask)
+        {
+            direction = direction.normalized;
+            var hits = new List<RaycastHit>();
+            foreach (var c in Colliders(layerMask))
+                if (Slab(origin, direction, c.min, c.max, out float t) && t <= maxDistance)
+                    hits.Add(new RaycastHit { collider = c, distance = t, point = origin + direction * t });
+            return hits.OrderBy(h => h.distance).ToList();
+        }
+
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hit, float maxDistance = Mathf.Infinity, int layerMask = ~0, QueryTriggerInteraction query = QueryTriggerInteraction.UseGlobal)
         {
-            hit = default;
-            hit.distance = float.PositiveInfinity;
-            foreach (var c in Colliders(layerMask))
-                if (Slab(origin, direction.normalized, c.min, c.max, out float t) && t <= maxDistance && t < hit.distance)
-                    hit = new RaycastHit { collider = c, distance = t, point = origin + direction.normalized * t };
-            return hit.collider != null;
+            var hits = RaycastAll(origin, direction, maxDistance, layerMask);
+            hit = hits.FirstOrDefault();
+            return hits.Count > 0;
         }
 
         public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity, int layerMask = ~0)
