@@ -26,17 +26,23 @@ using static GameHost;
 static class Mod
 {
     public static readonly Plugin plugin;
+    /// <summary>The config file as the start left it on disk.</summary>
+    public static readonly string configAtStart;
 
     /// <summary>The loader (with Risk of Options listed) and the game, once for all tests.</summary>
     static Mod()
     {
         Paths.ConfigPath = Path.Combine(Path.GetTempPath(), "esf-tests-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(Path.Combine(pluginFolder, "Assets"));
+        Directory.CreateDirectory(Paths.ConfigPath);
+        File.WriteAllText(Path.Combine(Paths.ConfigPath, "lanrania.ESF.cfg"), "[phasejump]\nmaxdistance = 15\n");
         Chainloader.PluginInfos["com.rune580.riskofoptions"] = new PluginInfo();
         RegisterOptionsWindow();
         plugin = StartLoader();
+        configAtStart = File.ReadAllText(plugin.Config.ConfigFilePath);
         RegisterGameAssets();
         LoadContent();
+        new GameObject("Run").AddComponent<Run>();
     }
 
     public static void Start() => Clear();
@@ -44,7 +50,7 @@ static class Mod
     /// <summary>Destroys what earlier tests left in the scene.</summary>
     public static void Clear()
     {
-        foreach (var root in UnityEngine.Object.FindObjectsOfType<Transform>().Where(t => !t.parent && t.gameObject != plugin.gameObject))
+        foreach (var root in UnityEngine.Object.FindObjectsOfType<Transform>().Where(t => !t.parent && t.gameObject != plugin.gameObject && t.gameObject != Run.instance.gameObject))
             UnityEngine.Object.Destroy(root.gameObject);
         NetworkServer.active = NetworkClient.active = true;
         Input.held.Clear();
@@ -104,28 +110,22 @@ static class Mod
     public static FuelSkillDef FuelSkill(FuelSkillDef.FuelProviderType type, float recharge = 4f, int stock = 1, float cost = 1f, float threshold = 1f, Type state = null)
         => new() { fuelType = type, baseRechargeInterval = recharge, baseMaxStock = stock, activationCost = cost, thresholdMult = threshold, requiredStock = 0, stockToConsume = 0, activationState = state };
 
-    /// <summary>An ESF body as the game spawns it: controller, motor, input, fuel, four skill
-    /// slots on a "Weapon" state machine, a player's master and a model with its skin.</summary>
-    public static ESFController Body(bool player = true, params SkillDef[] skills)
+    static GameObject bodyPrefab;
+
+    /// <summary>The ESF body prefab as the bundle holds it: controller, motor, input, fuel, a body
+    /// state machine that starts in the spawn state, four skill slots on a weapon state machine,
+    /// and a model with its skin.</summary>
+    static GameObject BodyPrefab()
     {
-        var master = new GameObject("Master");
-        master.AddComponent<CharacterMaster>();
-        master.AddComponent<Inventory>();
-        if (player) master.AddComponent<PlayerCharacterMasterController>();
-        var go = new GameObject("ESFBody");
-        go.SetActive(false);
-        go.AddComponent<NetworkIdentity>();
-        var body = go.AddComponent<CharacterBody>();
-        body.master = master.GetComponent<CharacterMaster>();
+        var go = Prefab("ESFBody", typeof(NetworkIdentity), typeof(CharacterBody), typeof(HealthComponent), typeof(TeamComponent), typeof(Collider),
+            typeof(SfxLocator), typeof(CameraTargetParams), typeof(CharacterNetworkTransform));
+        var body = go.GetComponent<CharacterBody>();
         body.bodyIndex = Plugin.bodyIndex;
-        go.AddComponent<HealthComponent>();
-        go.AddComponent<TeamComponent>().teamIndex = TeamIndex.Player;
-        go.AddComponent<Collider>();
-        go.AddComponent<SfxLocator>();
-        go.AddComponent<CameraTargetParams>();
-        go.AddComponent<CharacterNetworkTransform>();
+        go.GetComponent<TeamComponent>().teamIndex = TeamIndex.Player;
+        go.AddComponent<EntityStateMachine>().initialStateType = typeof(ESF.EntityStates.SpawnState);
         var machine = go.AddComponent<EntityStateMachine>();
-        var slots = Enumerable.Range(0, 4).Select(_ => go.AddComponent<GenericSkill>()).ToArray();
+        foreach (var slot in Enumerable.Range(0, 4).Select(_ => go.AddComponent<GenericSkill>()))
+            slot.stateMachine = machine;
         var model = Child(go, "Model", typeof(CharacterModel), typeof(HurtBoxGroup), typeof(ChildLocator));
         var main = Child(model, "MainHurtBox", typeof(HurtBox), typeof(Collider)).GetComponent<HurtBox>();
         var group = model.GetComponent<HurtBoxGroup>();
@@ -167,12 +167,22 @@ static class Mod
         var rigidbody = go.GetComponent<Rigidbody>();
         rigidbody.mass = 100f;
         rigidbody.inertiaTensor = new Vector3(100f, 100f, 100f);
-        go.SetActive(true);
+        return go;
+    }
+
+    /// <summary>An ESF body spawned from the prefab as the game spawns it, with its own master
+    /// (a player's, or an AI's) and the given skills in its slots.</summary>
+    public static ESFController Body(bool player = true, params SkillDef[] skills)
+    {
+        var master = new GameObject("Master");
+        master.AddComponent<CharacterMaster>();
+        master.AddComponent<Inventory>();
+        if (player) master.AddComponent<PlayerCharacterMasterController>();
+        var go = UnityEngine.Object.Instantiate(bodyPrefab ??= BodyPrefab());
+        go.GetComponent<CharacterBody>().master = master.GetComponent<CharacterMaster>();
+        var slots = go.GetComponents<GenericSkill>();
         for (int i = 0; i < skills.Length; i++)
-        {
-            slots[i].stateMachine = machine;
             slots[i].skillDef = skills[i];
-        }
-        return controller;
+        return go.GetComponent<ESFController>();
     }
 }

@@ -72,6 +72,7 @@ public class HookTests
         Assert.Single(zones);
         Assert.Equal(2.98f, Mod.Field<float>(esf, "oobTimer"), 3);
         Assert.Empty(AkSoundEngine.posted);
+        Assert.Empty(Mod.Field<System.Collections.Generic.List<MapZone>>(Mod.Body(), "oobZones"));
 
         bool Triggers(MapZone zone) => (bool)typeof(ESFController).GetMethod("IsTriggeringZone", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(esf, new object[] { zone });
         Assert.True(Triggers(exit));

@@ -26,6 +26,8 @@ public class StartTests
         Assert.Contains("Version = 1", File.ReadAllText(config.ConfigFilePath));
         Assert.Contains("[ESF Text]", File.ReadAllText(config.ConfigFilePath));
         Assert.Contains("[Out of Bounds]", File.ReadAllText(config.ConfigFilePath));
+        Assert.Contains("maxdistance = 15", Mod.configAtStart);
+        Assert.Equal(15f, (float)(ConfigVar<float>)typeof(EsfPhaseJump).GetField("maxDistance", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null));
         Assert.NotNull(Harmony.GetPatchInfo(typeof(MapZone).GetMethod(nameof(MapZone.TeleportBody))));
         Assert.NotNull(Harmony.GetPatchInfo(typeof(GenericSkill).GetMethod(nameof(GenericSkill.CanApplyAmmoPack))));
         Assert.Contains(Path.Combine(GameHost.pluginFolder, "Language"), Language.GetLanguageRootFolders());

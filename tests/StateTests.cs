@@ -129,14 +129,13 @@ public class StateTests
     [Fact]
     public void SpawnStateShieldsThenReturnsToMain()
     {
-        var esf = Still();
-        var run = new GameObject("Run").AddComponent<Run>();
-        run.teleportEffectPrefab = new GameObject("TeleportEffect");
+        Run.instance.teleportEffectPrefab = GameHost.Prefab("TeleportEffect");
+        var esf = Mod.Body();
         var machine = esf.GetComponent<EntityStateMachine>();
-        machine.SetState(new SpawnState());
+        Assert.IsType<SpawnState>(machine.state);
         Assert.Equal(3f, esf.characterBody.buffs[RoR2Content.Buffs.HiddenInvincibility]);
         Assert.NotNull(esf.characterBody.modelLocator.modelTransform.GetComponent<TeleportOutController>());
-        Assert.Contains(EffectManager.spawned, e => e.prefab == run.teleportEffectPrefab);
+        Assert.Contains(EffectManager.spawned, e => e.prefab == Run.instance.teleportEffectPrefab);
         Assert.Equal(SpawnTeleporterState.soundString, AkSoundEngine.posted[^1].name);
         Assert.False(machine.SetInterruptState(new Idle(), InterruptPriority.Frozen));
         Host.Frame();

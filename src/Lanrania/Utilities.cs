@@ -27,7 +27,7 @@ namespace Lanrania
         {
             Utilities.plugin = plugin;
             configFile = plugin.Config;
-            log.source = new ManualLogSource(plugin.Info.Metadata.Name);
+            log.source = BepInEx.Logging.Logger.CreateLogSource(plugin.Info.Metadata.Name);
         }
 
         /// <summary>

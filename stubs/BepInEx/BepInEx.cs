@@ -1,6 +1,7 @@
 // Stand-in for the BepInEx mod loader: plug-in attributes, BaseUnityPlugin with its config file
 // and Info, the loader's list of loaded plug-ins, logging, and config files that are read from
-// and written to disk as "Key = value" lines under "[Section]" headings.
+// and written to disk as "Key = value" lines under "[Section]" headings; the lines of entries
+// that are not bound yet are kept.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -67,13 +68,31 @@ namespace BepInEx.Bootstrap
 
 namespace BepInEx.Logging
 {
+    /// <summary>The loader hears a log source only while it is in Sources.</summary>
+    public static class Logger
+    {
+        public static readonly List<ManualLogSource> Sources = new();
+
+        public static ManualLogSource CreateLogSource(string sourceName)
+        {
+            var source = new ManualLogSource(sourceName);
+            Sources.Add(source);
+            return source;
+        }
+    }
+
     public class ManualLogSource
     {
         public string SourceName;
         public ManualLogSource(string sourceName) => SourceName = sourceName;
-        public void LogInfo(object data) => Debug.Log($"[Info   :{SourceName}] {data}");
-        public void LogWarning(object data) => Debug.Log($"[Warning:{SourceName}] {data}");
-        public void LogError(object data) => Debug.Log($"[Error  :{SourceName}] {data}");
+        public void LogInfo(object data) => Log("Info   ", data);
+        public void LogWarning(object data) => Log("Warning", data);
+        public void LogError(object data) => Log("Error  ", data);
+
+        void Log(string level, object data)
+        {
+            if (Logger.Sources.Contains(this)) Debug.Log($"[{level}:{SourceName}] {data}");
+        }
     }
 }
 
@@ -238,14 +257,17 @@ namespace BepInEx.Configuration
         public void Save()
         {
             Directory.CreateDirectory(Path.GetDirectoryName(ConfigFilePath));
+            var rows = entries.Select(e => (e.Definition.Section, e.Definition.Key, e.Description?.Description, Value: e.GetSerializedValue()))
+                .Concat(fileValues.Where(p => !entries.Any(e => (e.Definition.Section, e.Definition.Key) == p.Key))
+                    .Select(p => (Section: p.Key.Item1, Key: p.Key.Item2, Description: (string)null, p.Value)));
             var lines = new List<string>();
-            foreach (var group in entries.GroupBy(e => e.Definition.Section).OrderBy(g => g.Key))
+            foreach (var group in rows.GroupBy(r => r.Section).OrderBy(g => g.Key))
             {
                 lines.Add($"[{group.Key}]");
-                foreach (var entry in group)
+                foreach (var row in group)
                 {
-                    if (!string.IsNullOrEmpty(entry.Description?.Description)) lines.Add("## " + entry.Description.Description);
-                    lines.Add($"{entry.Definition.Key} = {entry.GetSerializedValue()}");
+                    if (!string.IsNullOrEmpty(row.Description)) lines.Add("## " + row.Description);
+                    lines.Add($"{row.Key} = {row.Value}");
                 }
                 lines.Add("");
             }

@@ -95,7 +95,7 @@ namespace RoR2
 
     public class EntityStateMachine : MonoBehaviour
     {
-        public Type mainStateType = typeof(Idle);
+        public Type initialStateType, mainStateType = typeof(Idle);
         public EntityState state { get; private set; }
         EntityState nextState;
 
@@ -117,7 +117,8 @@ namespace RoR2
             return true;
         }
 
-        void Awake() => SetState((EntityState)Activator.CreateInstance(mainStateType));
+        /// <summary>Starts in the prefab's initial state where it has one, else in main.</summary>
+        void Awake() => SetState((EntityState)Activator.CreateInstance(initialStateType ?? mainStateType));
 
         void FixedUpdate()
         {
