@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using ESF;
 using ESF.Components;
 using ESF.EntityStates;
@@ -122,8 +123,8 @@ public class FuelTests
         Mod.Set(skill, "crosshair_prefab", crosshair);
         var (fuel, slots) = Fuel(skill);
         var body = fuel.GetComponent<CharacterBody>();
-        Assert.Same(crosshair, CrosshairUtils.GetCrosshair(body));
+        Assert.Same(crosshair, CrosshairUtils.requests.Single(r => r.body == body).prefab);
         slots[0].skillDef = new RoR2.Skills.SkillDef();
-        Assert.Null(CrosshairUtils.GetCrosshair(body));
+        Assert.DoesNotContain(CrosshairUtils.requests, r => r.body == body);
     }
 }

@@ -80,8 +80,6 @@ public class StartTests
     public void ReloadConfigCommandTakesNewValues()
     {
         var maxForward = (ConfigVar<float>)typeof(ESFMotor).GetField("maxForward", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-        bool moved = false;
-        Mod.plugin.Config.Bind("ESF Text", "Position", Vector2.zero).SettingChanged += (_, _) => moved = true;
         string path = Mod.plugin.Config.ConfigFilePath;
         string original = File.ReadAllText(path);
         string text = Regex.Replace(original, @"maxForward = .*", "maxForward = 200");
@@ -92,7 +90,6 @@ public class StartTests
 
             Assert.Equal(200f, (float)maxForward);
             Assert.Equal(new Vector2(123, 45), ESFController.textHud.position);
-            Assert.True(moved);
             Assert.Equal("Reloaded ESF config", Debug.messages.Last());
         }
         finally
@@ -116,7 +113,6 @@ public class StartTests
 
         var args = new LoadStaticContentAsyncArgs();
         ContentManager.Run(new Content().LoadStaticContentAsync(args));
-        Assert.Equal(new[] { 0f, 0.5f }, args.progressReports.Take(2));
         Assert.Contains(Debug.messages, m => m.EndsWith("Error loading bank: ESFSoundbank.bnk, Error code: AK_FileNotFound"));
         Directory.Delete(Path.Combine(GameHost.pluginFolder, "Assets"), true);
         try

@@ -24,8 +24,7 @@ namespace Lanrania
         }
 
         /// <summary>
-        /// Applies every hook of the given type. A hook that cannot be applied is logged and the
-        /// others still go on.
+        /// Applies every hook of the given type.
         /// </summary>
         internal static void ScanAndApply(Type hooks)
         {
@@ -34,20 +33,12 @@ namespace Lanrania
                 var attribute = method.GetCustomAttribute<HookAttribute>();
                 if (attribute == null)
                     continue;
-                try
-                {
-                    var target = attribute.type.GetMethod(attribute.methodName, all)
-                        ?? throw new MissingMethodException(attribute.type.Name, attribute.methodName);
-                    var parameters = method.GetParameters();
-                    if (parameters.Length > 0 && parameters[0].ParameterType == typeof(ILContext))
-                        new ILHook(target, (ILContext.Manipulator)Delegate.CreateDelegate(typeof(ILContext.Manipulator), method));
-                    else
-                        new Hook(target, method);
-                }
-                catch (Exception e)
-                {
-                    log.error($"Failed to apply hook {method.Name}: {e}");
-                }
+                var target = attribute.type.GetMethod(attribute.methodName, all);
+                var parameters = method.GetParameters();
+                if (parameters.Length > 0 && parameters[0].ParameterType == typeof(ILContext))
+                    new ILHook(target, (ILContext.Manipulator)Delegate.CreateDelegate(typeof(ILContext.Manipulator), method));
+                else
+                    new Hook(target, method);
             }
         }
     }

@@ -14,7 +14,6 @@ namespace Lanrania
     /// </summary>
     internal static class Utilities
     {
-        internal static BaseUnityPlugin plugin;
         internal static ConfigFile configFile;
 
         /// <summary>
@@ -25,7 +24,6 @@ namespace Lanrania
 
         internal static void Awake(BaseUnityPlugin plugin)
         {
-            Utilities.plugin = plugin;
             configFile = plugin.Config;
             log.source = BepInEx.Logging.Logger.CreateLogSource(plugin.Info.Metadata.Name);
         }

@@ -45,7 +45,6 @@ namespace BepInEx
     {
         public ConfigFile Config { get; }
         public PluginInfo Info { get; }
-        protected ManualLogSource Logger { get; }
 
         protected BaseUnityPlugin()
         {
@@ -53,7 +52,6 @@ namespace BepInEx
             Info = new PluginInfo { Metadata = metadata, Location = GetType().Assembly.Location };
             Chainloader.PluginInfos[metadata.GUID] = Info;
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), true);
-            Logger = new ManualLogSource(metadata.Name);
         }
     }
 }

@@ -25,14 +25,12 @@ namespace RiskOfOptions.Options
 
     public class GenericButtonOption : BaseOption
     {
-        public string buttonText;
         public UnityAction onButtonPressed;
         public GenericButtonOption(string name, string category, string description, string buttonText, UnityAction onButtonPressed)
         {
             this.name = name;
             this.category = category;
             this.description = description;
-            this.buttonText = buttonText;
             this.onButtonPressed = onButtonPressed;
         }
     }

@@ -167,7 +167,6 @@ namespace RoR2
         public bool isSprinting;
         public readonly Dictionary<BuffDef, float> buffs = new();
         public int increasePrimaryDamageStacks;
-        public readonly List<GenericSkill> activatedSkills = new();
         public Transform modelChangedTo;
 
         public CharacterMaster master;
@@ -186,7 +185,7 @@ namespace RoR2
         public bool HasBuff(BuffIndex buff) => buffs.Keys.Any(b => b.buffIndex == buff);
         public void AddTimedBuff(BuffDef buff, float duration) => buffs[buff] = duration;
         public void AddIncreasePrimaryDamageStack() => increasePrimaryDamageStacks++;
-        public void OnSkillActivated(GenericSkill skill) => activatedSkills.Add(skill);
+        public void OnSkillActivated(GenericSkill skill) { }
         public void OnModelChanged(Transform modelTransform) => modelChangedTo = modelTransform;
     }
 

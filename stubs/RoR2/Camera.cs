@@ -11,12 +11,12 @@ namespace RoR2
 {
     public struct BlendableFloat
     {
-        public float value, alpha;
-        public BlendableFloat(float value) { this.value = value; alpha = 1f; }
+        public float value;
+        public BlendableFloat(float value) => this.value = value;
         public static implicit operator BlendableFloat(float value) => new(value);
     }
-    public struct BlendableVector3 { public Vector3 value; public float alpha; public BlendableVector3(Vector3 value) { this.value = value; alpha = 1f; } }
-    public struct BlendableBool { public bool value; public float alpha; public BlendableBool(bool value) { this.value = value; alpha = 1f; } }
+    public struct BlendableVector3 { public Vector3 value; public BlendableVector3(Vector3 value) => this.value = value; }
+    public struct BlendableBool { public bool value; public BlendableBool(bool value) => this.value = value; }
 
     public struct CharacterCameraParamsData
     {

@@ -9,7 +9,7 @@ using UnityEngine.Networking;
 
 namespace RoR2
 {
-    public enum AttackerFiltering { Default, AlwaysHit, NeverHitSelf }
+    public enum AttackerFiltering { Default, NeverHitSelf }
 
     public struct DamageTypeCombo
     {
@@ -31,7 +31,7 @@ namespace RoR2
 
     public class VFXAttributes : MonoBehaviour
     {
-        public enum VFXPriority { Low, Medium, Always }
+        public enum VFXPriority { Low, Medium }
         public VFXPriority vfxPriority;
     }
 
@@ -47,7 +47,7 @@ namespace RoR2
 
     public class BlastAttack
     {
-        public enum FalloffModel { None, Linear, SweetSpot }
+        public enum FalloffModel { None, Linear }
         public GameObject attacker, inflictor;
         public TeamIndex teamIndex = TeamIndex.None;
         public Vector3 position;
@@ -141,9 +141,8 @@ namespace RoR2
     /// <summary>The teleport-out shimmer on a model.</summary>
     public class TeleportOutController : MonoBehaviour
     {
-        public float delay;
         public static void AddTPOutEffect(CharacterModel characterModel, float beginAlpha, float endAlpha, float duration)
-            => characterModel.gameObject.AddComponent<TeleportOutController>().delay = duration;
+            => characterModel.gameObject.AddComponent<TeleportOutController>();
     }
 
     public class Run : MonoBehaviour
@@ -165,7 +164,6 @@ namespace RoR2.Projectile
     public struct ProjectileImpactInfo
     {
         public Collider collider;
-        public Vector3 estimatedPointOfImpact;
     }
 
     public class TeamFilter : MonoBehaviour
@@ -192,7 +190,7 @@ namespace RoR2.Projectile
         void OnCollisionEnter(Collision collision)
         {
             foreach (var behavior in gameObject.GetComponents<IProjectileImpactBehavior>())
-                behavior.OnProjectileImpact(new ProjectileImpactInfo { collider = collision.collider, estimatedPointOfImpact = transform.position });
+                behavior.OnProjectileImpact(new ProjectileImpactInfo { collider = collision.collider });
         }
     }
 

@@ -130,10 +130,7 @@ namespace RoR2
         public string commandName, helpText;
     }
 
-    public struct ConCommandArgs
-    {
-        public List<string> userArgs;
-    }
+    public struct ConCommandArgs { }
 
     /// <summary>Runs a [ConCommand] method of a loaded plug-in by its name.</summary>
     public class Console
@@ -147,7 +144,7 @@ namespace RoR2
                 .SelectMany(t => t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
                 .FirstOrDefault(m => m.GetCustomAttribute<ConCommand>()?.commandName == words[0]);
             if (method == null) Debug.Log($"\"{words[0]}\" is not a recognized ConCommand or ConVar.");
-            else method.Invoke(null, new object[] { new ConCommandArgs { userArgs = words.Skip(1).ToList() } });
+            else method.Invoke(null, new object[] { new ConCommandArgs() });
         }
     }
 }
@@ -164,8 +161,7 @@ namespace RoR2.ContentManagement
 
     public class LoadStaticContentAsyncArgs
     {
-        public readonly List<float> progressReports = new();
-        public void ReportProgress(float progress) => progressReports.Add(progress);
+        public void ReportProgress(float progress) { }
     }
     public class GetContentPackAsyncArgs { public ContentPack output = new(); }
     public class FinalizeAsyncArgs { }

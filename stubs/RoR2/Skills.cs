@@ -43,7 +43,7 @@ namespace RoR2
     public class GenericSkill : MonoBehaviour
     {
         SkillDef _skillDef;
-        public int stock, bonusStockFromBody;
+        public int stock;
         public float cooldownScale = 1f, flatCooldownReduction;
         public SkillDef.BaseSkillInstanceData skillInstanceData;
         public EntityStateMachine stateMachine;
@@ -64,7 +64,7 @@ namespace RoR2
         }
 
         public CharacterBody characterBody => GetComponent<CharacterBody>();
-        public int maxStock => (_skillDef ? _skillDef.baseMaxStock : 0) + bonusStockFromBody;
+        public int maxStock => _skillDef ? _skillDef.baseMaxStock : 0;
         public bool IsReady() => _skillDef && _skillDef.IsReady(this);
         public void DeductStock(int count) => stock = Math.Max(0, stock - count);
         public void AddOneStock() => stock = Math.Min(maxStock, stock + 1);
@@ -130,7 +130,6 @@ namespace RoR2
 
         void Update()
         {
-            state.age += Time.deltaTime;
             state.Update();
         }
     }
@@ -138,12 +137,12 @@ namespace RoR2
 
 namespace EntityStates
 {
-    public enum InterruptPriority { Any, Skill, PrioritySkill, Pain, Stun, Frozen, Vehicle, Death }
+    public enum InterruptPriority { Any, Skill, PrioritySkill, Frozen, Death }
 
     public class EntityState
     {
         public EntityStateMachine outer;
-        public float fixedAge, age;
+        public float fixedAge;
 
         public GameObject gameObject => outer.gameObject;
         public Transform transform => outer.transform;

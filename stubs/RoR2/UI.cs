@@ -42,13 +42,12 @@ namespace RoR2.UI
 
     public static class CrosshairUtils
     {
-        public enum OverridePriority { Sprint, Skill, PrioritySkill }
+        public enum OverridePriority { Skill }
 
         public class OverrideRequest : IDisposable
         {
             public CharacterBody body;
             public GameObject prefab;
-            public OverridePriority priority;
             public void Dispose() => requests.Remove(this);
         }
 
@@ -56,14 +55,10 @@ namespace RoR2.UI
 
         public static OverrideRequest RequestOverrideForBody(CharacterBody body, GameObject crosshairPrefab, OverridePriority priority)
         {
-            var request = new OverrideRequest { body = body, prefab = crosshairPrefab, priority = priority };
+            var request = new OverrideRequest { body = body, prefab = crosshairPrefab };
             requests.Add(request);
             return request;
         }
-
-        /// <summary>The crosshair a body shows: its highest override, else its default.</summary>
-        public static GameObject GetCrosshair(CharacterBody body)
-            => requests.Where(r => r.body == body).OrderByDescending(r => r.priority).FirstOrDefault()?.prefab ?? body._defaultCrosshairPrefab;
     }
 }
 

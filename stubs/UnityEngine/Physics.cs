@@ -38,9 +38,9 @@ namespace UnityEngine
         public bool enabled = true;
         public PhysicMaterial material;
         /// <summary>The axis-aligned box that queries test, around the transform's position.</summary>
-        public Vector3 center, size = Vector3.one;
-        internal Vector3 min => transform.position + center - size / 2f;
-        internal Vector3 max => transform.position + center + size / 2f;
+        public Vector3 size = Vector3.one;
+        internal Vector3 min => transform.position - size / 2f;
+        internal Vector3 max => transform.position + size / 2f;
     }
 
     public class MeshCollider : Collider
@@ -102,7 +102,7 @@ namespace UnityEngine
             var hits = new List<RaycastHit>();
             foreach (var own in gameObject.GetComponents<Collider>().Where(c => c.enabled))
             {
-                Vector3 half = own.size / 2f, origin = own.transform.position + own.center;
+                Vector3 half = own.size / 2f, origin = own.transform.position;
                 foreach (var other in Physics.Colliders(~0))
                     if (other.gameObject != gameObject && !Physics.GetIgnoreCollision(own, other)
                         && !Physics.GetIgnoreLayerCollision(gameObject.layer, other.gameObject.layer)

@@ -28,8 +28,8 @@ namespace Unity.Burst
 
 namespace Unity.Collections
 {
-    public enum Allocator { Temp, TempJob, Persistent }
-    public enum NativeArrayOptions { UninitializedMemory, ClearMemory }
+    public enum Allocator { TempJob }
+    public enum NativeArrayOptions { ClearMemory }
 
     public struct NativeArray<T> where T : struct
     {

@@ -6,7 +6,7 @@ using System.IO;
 using System.Linq;
 using UnityEngine;
 
-public enum AKRESULT { AK_Success = 1, AK_Fail = 2, AK_PathNotFound = 44, AK_FileNotFound = 66 }
+public enum AKRESULT { AK_Success = 1, AK_PathNotFound = 44, AK_FileNotFound = 66 }
 
 public static class AkSoundEngine
 {
