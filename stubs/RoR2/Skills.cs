@@ -128,10 +128,7 @@ namespace RoR2
             if (nextState != null) SetState(nextState);
         }
 
-        void Update()
-        {
-            state.Update();
-        }
+        void Update() => state.Update();
     }
 }
 
