@@ -59,6 +59,7 @@ public class FuelTests
         Host.Frame(2);
         Assert.Equal(0f, fuel.fuelCurrent);
         Assert.Equal(0f, UnityEngine.Object.FindObjectsOfType<Image>()[0].fillAmount);
+        Assert.Equal(100f, UnityEngine.Object.FindObjectsOfType<Image>()[0].transform.parent.GetComponent<RectTransform>().sizeDelta.x);
 
         var skill = Mod.FuelSkill(Main, recharge: 4f, cost: 2f, threshold: 1.5f);
         GenericSkill[] slots;

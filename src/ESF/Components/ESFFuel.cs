@@ -176,10 +176,10 @@ namespace ESF.Components
                 {
                     currentBarWidth = bonusCapacity;
 
-                    // Log scaling: bonus 0 gives the base width, bonus 1 gives log(e) = 1 base
-                    // width, and more bonus grows slowly.
+                    // Log scaling floored at the base width: bonus 0 gives the base width, bonus 1
+                    // gives log(e) = 1 base width, and more bonus grows slowly.
                     overlayRectTransform.sizeDelta = 
-                        new(MathF.Log(currentBarWidth * ((float)Math.E - 1.0f) + 1.0f) * barWidth, barHeight);
+                        new(MathF.Max(1f, MathF.Log(currentBarWidth * ((float)Math.E - 1.0f) + 1.0f)) * barWidth, barHeight);
                 }
             }
         }

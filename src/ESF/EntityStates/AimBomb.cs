@@ -42,14 +42,16 @@ namespace ESF.EntityStates {
 			private readonly float3 x0;
 			private readonly float m;
 			private readonly float dt;
+			private readonly float3 gravity;
 			private NativeArray<float3> pathPositions;
 			internal CalcPathJob(Vector3 initialPosition, Vector3 velocity, float antiGravCoef, NativeArray<Vector3> pathPositions){
 				x0 = initialPosition;
 				v0 = velocity;
 
 				m = antiGravCoef;
-				// Read here on the main thread because the job cannot query Time.
+				// Read here on the main thread because the job cannot query Time or Physics.
 				dt = Time.fixedDeltaTime;
+				gravity = Physics.gravity;
 				// Vector3 and float3 share a layout of three floats, so the same buffer is written
 				// without a copy.
 				this.pathPositions = pathPositions.Reinterpret<float3>();
@@ -57,8 +59,8 @@ namespace ESF.EntityStates {
 			public void Execute(){
 				float3 currentVelocity = v0;
 				float3 antiGrav = float3.zero;
-				float3 gravityTick = dt*Physics.gravity;
-				float peakGravForce = Physics.gravity.y;
+				float3 gravityTick = dt*gravity;
+				float peakGravForce = gravity.y;
 				pathPositions[0] = x0;
 				for(int x=1;x<pathPositions.Length;x++){
 					// Anti-gravity acts only while falling, easing the descent; at or above zero
