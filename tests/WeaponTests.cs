@@ -150,8 +150,6 @@ public class WeaponTests
         Assert.Equal(6, Shots(ScytheLaserFire.tracerPrefab));
         Assert.IsType<ScytheLaserWindDown>(slot.stateMachine.state);
         Host.Frame();
-        Assert.IsType<ScytheLaserWindDown>(slot.stateMachine.state);
-        Host.Frame();
         Assert.IsType<Idle>(slot.stateMachine.state);
     }
 

@@ -87,7 +87,7 @@ namespace ESF
                     float maxDistance = localPosition.magnitude;
                     // Example: pitch 0 gives a factor of 0.5, so the distance is multiplied by
                     // sqrt(0.5), about 0.71.
-                    float factorOutwardsPitch = (1 + Mathf.Clamp(instanceData.pitchYaw.pitch, -90, 90f) / -90f) * 0.5f; // Pitching upwards reduces wall collision check distance. Pitch of 90 corresponds to a factor of 0; pitch of -90 corresponds to a factor of 1
+                    float factorOutwardsPitch = (1 + Mathf.Clamp(Vector3.Angle(Vector3.up, rotation * Vector3.forward) - 90f, -90, 90f) / -90f) * 0.5f; // Pitching upwards reduces wall collision check distance. Pitch of 90 corresponds to a factor of 0; pitch of -90 corresponds to a factor of 1
                     maxDistance *= Mathf.Sqrt(1f - factorOutwardsPitch);
                     if (maxDistance < 0.25f) maxDistance = 0.25f; // Clamp to a minimum distance
                     // The cushion is reduced by 0.01 so the camera stays just inside the clearance

@@ -307,7 +307,7 @@ namespace ESF.Components
                     oobTimer = baseOobTimer;
 
                     // The voice plays only for the local player's own body, not for other players.
-                    if (LocalUserManager.GetFirstLocalUser().cachedBodyObject == gameObject)
+                    if (LocalUserManager.GetFirstLocalUser()?.cachedBodyObject == gameObject)
                     {
                         switch ((OverseerVoice)overseerVoice)
                         {

@@ -112,11 +112,11 @@ namespace ESF.EntityStates {
 		float duration;
 		public ScytheLaserWindDown() { }
 		internal ScytheLaserWindDown(float excessTime) {
-			duration = excessTime;
+			duration = -excessTime;
 		}
 		public override void OnEnter() {
 			base.OnEnter();
-			// Added to the carried time rather than replacing it.
+			// The time already past the last shot is taken off the winddown.
 			duration += baseDuration / attackSpeedStat;
 		}
 		public override void FixedUpdate() {
