@@ -104,6 +104,10 @@ public class FlightTests
         Assert.Equal(-0.24f, esf.motor.excessAv.x, 3);
 
         (esf, _, _) = Fly();
+        esf.characterBody.master = null;
+        Host.Frame();
+
+        (esf, _, _) = Fly();
         esf.motor.AccumulateMouseInput(new Vector2(40, 0));
         Assert.Equal(new Vector3(0, 0, -4f / 60f * 40f), Mod.Field<Vector3>(esf.motor, "accumulatedAv"));
         Config.swapYawRoll.entry.Value = true;

@@ -223,7 +223,7 @@ namespace ESF.Components
             }
 
             ConsumeExcess(0, maxPitch);
-            ConsumeExcess(1, (float)maxYaw + controller.maxYawAdd);
+            ConsumeExcess(1, (float)maxYaw + (controller.isControlled ? controller.maxYawAdd : 0f));
             ConsumeExcess(2, maxRoll);
 
             Vector3 allAcceleration = accumulatedAv;
