@@ -92,17 +92,17 @@ namespace ESF
                     if (maxDistance < 0.25f) maxDistance = 0.25f; // Clamp to a minimum distance
                     // The cushion is reduced by 0.01 so the camera stays just inside the clearance
                     // the pivot raycast uses.
-                    float maxDistance2 = cameraRigController.Raycast(new(rotatedPivotPosition, localPosition), maxDistance, characterCameraParamsData.wallCushion.value - 0.01f);
+                    float wallDistance = cameraRigController.Raycast(new(rotatedPivotPosition, localPosition), maxDistance, characterCameraParamsData.wallCushion.value - 0.01f);
                     // A closer wall snaps the camera in at once and clears the velocity. Moving
                     // back out is smoothed, so the view never clips through geometry.
-                    if (instanceData.currentCameraDistance >= maxDistance2)
+                    if (instanceData.currentCameraDistance >= wallDistance)
                     {
-                        instanceData.currentCameraDistance = maxDistance2;
+                        instanceData.currentCameraDistance = wallDistance;
                         instanceData.cameraDistanceVelocity = 0f;
                     }
                     else
                     {
-                        instanceData.currentCameraDistance = Mathf.SmoothDamp(instanceData.currentCameraDistance, maxDistance2, ref instanceData.cameraDistanceVelocity, 0.2f);
+                        instanceData.currentCameraDistance = Mathf.SmoothDamp(instanceData.currentCameraDistance, wallDistance, ref instanceData.cameraDistanceVelocity, 0.2f);
                     }
                     position = rotatedPivotPosition + localPosition.normalized * instanceData.currentCameraDistance;
                 }
@@ -134,25 +134,24 @@ namespace ESF
 
             if (cameraTargetParams)
             {
-                Vector3 vector = cameraTargetParams.transform.position;
-                Vector3 vector2 = new(0f, cameraTargetParams.currentCameraParamsData.pivotVerticalOffset.value, 0f);
+                Vector3 targetPosition = cameraTargetParams.transform.position;
+                Vector3 pivotOffset = new(0f, cameraTargetParams.currentCameraParamsData.pivotVerticalOffset.value, 0f);
                 if (!firstPerson && Config.tpCameraRoll && context.targetInfo.target)
                 {
                     // With third person roll on, the vertical offset turns with the craft so the
                     // pivot stays "above" it in local terms.
-                    vector2 = context.targetInfo.target.transform.rotation * vector2;
+                    pivotOffset = context.targetInfo.target.transform.rotation * pivotOffset;
                 }
-                Vector3 vector3 = (cameraTargetParams.cameraPivotTransform ? cameraTargetParams.cameraPivotTransform.position : vector) + vector2;
+                Vector3 pivotPosition = (cameraTargetParams.cameraPivotTransform ? cameraTargetParams.cameraPivotTransform.position : targetPosition) + pivotOffset;
                 if (cameraTargetParams.dontRaycastToPivot)
                 {
-                    position = vector3;
+                    position = pivotPosition;
                 }
                 else
                 {
-                    Vector3 vector4 = vector3 - vector;
-                    float num = vector4.magnitude;
-                    Ray ray = new(vector, vector4);
-                    float maxDistance = cameraRigController.Raycast(ray, num, cameraTargetParams.currentCameraParamsData.wallCushion.value);
+                    Vector3 toPivot = pivotPosition - targetPosition;
+                    Ray ray = new(targetPosition, toPivot);
+                    float maxDistance = cameraRigController.Raycast(ray, toPivot.magnitude, cameraTargetParams.currentCameraParamsData.wallCushion.value);
                     position = ray.GetPoint(maxDistance);
                 }
             }

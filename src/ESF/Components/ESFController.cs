@@ -401,16 +401,16 @@ namespace ESF.Components
                 }
             }
 
-            var hitboxGroup = Instantiate(skinParam.hurtboxGroup, modelTransform, false)
+            var skinHurtboxGroup = Instantiate(skinParam.hurtboxGroup, modelTransform, false)
                 .GetComponent<HurtBoxGroup>();
 
             var healthComponent = characterBody.healthComponent;
             // Slot 0 keeps the main hurtbox and the new ones fill the slots after it, so 3 prefab
             // boxes give 4 in total.
-            Array.Resize(ref hurtboxGroup.hurtBoxes, 1 + hitboxGroup.hurtBoxes.Length);
-            for (int i = 0; i < hitboxGroup.hurtBoxes.Length; i++)
+            Array.Resize(ref hurtboxGroup.hurtBoxes, 1 + skinHurtboxGroup.hurtBoxes.Length);
+            for (int i = 0; i < skinHurtboxGroup.hurtBoxes.Length; i++)
             {
-                var hurtBox = hitboxGroup.hurtBoxes[i];
+                var hurtBox = skinHurtboxGroup.hurtBoxes[i];
                 hurtBox.healthComponent = healthComponent;
                 hurtboxGroup.hurtBoxes[1 + i] = hurtBox;
             }
@@ -471,17 +471,17 @@ namespace ESF.Components
 
         private void RotateThrusters()
         {
-            var angle = Quaternion.Euler(new Vector3(-currentThrusterAngle, 0, 0));
+            var leftRotation = Quaternion.Euler(new Vector3(-currentThrusterAngle, 0, 0));
             // Right thrusters are turned a further 180 degrees to mirror the left side.
-            var angle2 = Quaternion.Euler(new Vector3(-180 - currentThrusterAngle, 0, 0));
+            var rightRotation = Quaternion.Euler(new Vector3(-180 - currentThrusterAngle, 0, 0));
             foreach (var transform in leftThrusters)
             {
-                transform.localRotation = angle;
+                transform.localRotation = leftRotation;
             }
 
             foreach (var transform in rightThrusters)
             {
-                transform.localRotation = angle2;
+                transform.localRotation = rightRotation;
             }
         }
 
