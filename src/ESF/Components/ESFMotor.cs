@@ -41,7 +41,7 @@ namespace ESF.Components
         static readonly ConfigVar<float> antiDragRatio = new("motor", nameof(antiDragRatio), 0.4f);
         static readonly ConfigVar<bool> doAntiDrag = new("motor", nameof(doAntiDrag), true);
 
-        private float multMove => boosting ? (float)sprintMult : 1f;
+        private float multMove => boosting ? sprintMult : 1f;
 
         private Rigidbody rigidbody;
         private ESFController controller;
@@ -87,20 +87,20 @@ namespace ESF.Components
 
             Vector3 force;
             if (controller.inputForward > 0f)
-                force = ThrustFromInput(controller.inputForward * (float)accelForward, maxForward, forward, velocity);
+                force = ThrustFromInput(controller.inputForward * accelForward, maxForward, forward, velocity);
             else if (controller.inputForward < 0f)
-                force = ThrustFromInput(-controller.inputForward * (float)accelReverse, (float)maxForward * 0.02f, -forward, velocity);
+                force = ThrustFromInput(-controller.inputForward * accelReverse, maxForward * 0.02f, -forward, velocity);
             else
                 force = Vector3.zero;
 
             if (controller.inputUp)
-                force += ThrustFromInput((float)accelUp * controller.accelUpMult, maxUp, up, velocity);
+                force += ThrustFromInput(accelUp * controller.accelUpMult, maxUp, up, velocity);
             if (controller.inputDown)
-                force += ThrustFromInput((float)accelDown, maxDown, -up, velocity);
+                force += ThrustFromInput(accelDown, maxDown, -up, velocity);
 
             // Subtracting a fraction of gravity cancels 70% of it by default, on top of the
             // thrust.
-            rigidbody.AddForce(force - ((float)antiGrav * Physics.gravity), ForceMode.Acceleration);
+            rigidbody.AddForce(force - (antiGrav * Physics.gravity), ForceMode.Acceleration);
             SetAngle(force);
         }
 
@@ -111,7 +111,7 @@ namespace ESF.Components
             // leaves full acceleration, so braking is never weakened.
             float direction_velocity = Vector3.Dot(direction, velocity);
             if (direction_velocity > 0f)
-                accel *= Mathf.Max(1f - (direction_velocity / maxSpeed / multMove), (float)minInput);
+                accel *= Mathf.Max(1f - (direction_velocity / maxSpeed / multMove), minInput);
 
             return accel * direction;
         }
@@ -120,7 +120,7 @@ namespace ESF.Components
         {
             // A small extra upward part is added before the angle is taken, so the thrusters still
             // tilt when no input is given.
-            thrust -= 0.2f * (float)antiGrav * Physics.gravity;
+            thrust -= 0.2f * antiGrav * Physics.gravity;
             float angleForward = Vector3.SignedAngle(thrust, transform.forward, transform.right);
             float magnitude = thrust.magnitude;
             if (magnitude > 0.00001f)
@@ -149,7 +149,7 @@ namespace ESF.Components
             if (aiLook.y > -0.3f)
                 force.y += 0.5f * multMove * controller.aiAccel;
             
-            rigidbody.AddForce(force - ((float)antiGrav * Physics.gravity), ForceMode.Acceleration);
+            rigidbody.AddForce(force - (antiGrav * Physics.gravity), ForceMode.Acceleration);
             SetAngle(force);
         }
 
@@ -163,24 +163,24 @@ namespace ESF.Components
             if (!Config.swapYawRoll)
             {
                 additionalAv = new(
-                    -1f / 60f * (float)mouseMult * (float)accelPitch * mouseInput.y,
-                    5f * (float)keyMult * ((float)accelYaw + maxYawAdd) * controller.inputYaw * Time.deltaTime,
-                    -1f / 60f * (float)mouseMult * (float)accelRoll * mouseInput.x
+                    -1f / 60f * mouseMult * accelPitch * mouseInput.y,
+                    5f * keyMult * (accelYaw + maxYawAdd) * controller.inputYaw * Time.deltaTime,
+                    -1f / 60f * mouseMult * accelRoll * mouseInput.x
                     );
             }
             else
             {
                 additionalAv = new(
-                    -1f / 60f * (float)mouseMult * (float)accelPitch * mouseInput.y,
-                    1f / 40f * (float)mouseMult * ((float)accelYaw + maxYawAdd) * mouseInput.x,
-                    -6f * (float)keyMult * (float)accelRoll * controller.inputYaw * Time.deltaTime
+                    -1f / 60f * mouseMult * accelPitch * mouseInput.y,
+                    1f / 40f * mouseMult * (accelYaw + maxYawAdd) * mouseInput.x,
+                    -6f * keyMult * accelRoll * controller.inputYaw * Time.deltaTime
                     );
             }
             Vector3 current_av = transform.InverseTransformDirection(rigidbody.angularVelocity);
             // Only the axes driven by the mouse store excess (pitch always, and yaw or roll by
             // mode), so key-driven turning is simply clipped at its cap.
             LimitTorque(ref additionalAv.x, 0, current_av, maxPitch, true);
-            LimitTorque(ref additionalAv.y, 1, current_av, (float)maxYaw + maxYawAdd, Config.swapYawRoll);
+            LimitTorque(ref additionalAv.y, 1, current_av, maxYaw + maxYawAdd, Config.swapYawRoll);
             LimitTorque(ref additionalAv.z, 2, current_av, maxRoll, !Config.swapYawRoll);
 
             accumulatedAv += additionalAv;
@@ -201,18 +201,18 @@ namespace ESF.Components
                 // decays by excessLookDrag per second.
                 LimitTorque(ref addedExcess, i, av, maxSpeed, false);
                 excessAv[i] -= addedExcess;
-                excessAv[i] *= 1f - (float)excessLookDrag * Time.deltaTime;
+                excessAv[i] *= 1f - excessLookDrag * Time.deltaTime;
 
                 float accumulatedAv = this.accumulatedAv[i];
                 float localDrag = drag[i];
 
                 // anti drag
-                if (accumulatedAv * localDrag > 0f && (bool)doAntiDrag)
+                if (accumulatedAv * localDrag > 0f && doAntiDrag)
                 {
                     if (Math.Sign(this.accumulatedAv[i]) > 0)
-                        this.accumulatedAv[i] = accumulatedAv + (localDrag * Math.Min((float)antiDragMax, accumulatedAv / (float)antiDragRatio));
+                        this.accumulatedAv[i] = accumulatedAv + (localDrag * Math.Min(antiDragMax, accumulatedAv / antiDragRatio));
                     else
-                        this.accumulatedAv[i] = accumulatedAv + (localDrag * Math.Min((float)antiDragMax, -accumulatedAv / (float)antiDragRatio));
+                        this.accumulatedAv[i] = accumulatedAv + (localDrag * Math.Min(antiDragMax, -accumulatedAv / antiDragRatio));
                 }
 
                 float maxAccel;
@@ -223,7 +223,7 @@ namespace ESF.Components
             }
 
             ConsumeExcess(0, maxPitch);
-            ConsumeExcess(1, (float)maxYaw + (controller.isControlled ? controller.maxYawAdd : 0f));
+            ConsumeExcess(1, maxYaw + (controller.isControlled ? controller.maxYawAdd : 0f));
             ConsumeExcess(2, maxRoll);
 
             Vector3 allAcceleration = accumulatedAv;
@@ -250,7 +250,7 @@ namespace ESF.Components
                 // store excess if in free look
                 float adjusted = Math.Clamp((max_speed - Math.Abs(total_av)) / Math.Abs(pitch), 0f, 1f);
                 if (store_excess)
-                    excessAv[i] = Math.Clamp(excessAv[i] + (pitch * (1f - adjusted)), -(float)maxStored * max_speed, (float)maxStored * max_speed);
+                    excessAv[i] = Math.Clamp(excessAv[i] + (pitch * (1f - adjusted)), -maxStored * max_speed, maxStored * max_speed);
 
                 torque *= adjusted;
             }

@@ -126,7 +126,7 @@ namespace ESF.EntityStates {
 		private void PlayEffects() {
 			AkSoundEngine.PostEvent("lanrania_esf_phase_skimmer", gameObject);
 			Transform transform;
-			if((bool)(transform = GetModelTransform()) && transform.TryGetComponent(out CharacterModel characterModel)) {
+			if((transform = GetModelTransform()) && transform.TryGetComponent(out CharacterModel characterModel)) {
 				temporaryOverlay = TemporaryOverlayManager.AddOverlay(gameObject);
 				temporaryOverlay.duration = 0.25f;
 				temporaryOverlay.originalMaterial = effectMaterial;
