@@ -56,10 +56,10 @@ namespace ESF.Components
 		{
 			if (Util.HasEffectiveAuthority(netIdentity))
 			{
-				Rigidbody OwnerPhysics = explosion.projectileController.owner.GetComponent<Rigidbody>();
+				Rigidbody ownerRigidbody = explosion.projectileController.owner.GetComponent<Rigidbody>();
 				// Starts with the dropper's velocity minus one unit along its up axis, so the bomb
 				// moves clear downward.
-				rigidBody.velocity = OwnerPhysics.velocity - OwnerPhysics.transform.up;
+				rigidBody.velocity = ownerRigidbody.velocity - ownerRigidbody.transform.up;
 			}
 		}
 
@@ -67,23 +67,23 @@ namespace ESF.Components
 		{
 			if (Util.HasEffectiveAuthority(netIdentity))
 			{
-				float velocity = collision.relativeVelocity.magnitude;
+				float speed = collision.relativeVelocity.magnitude;
 				// Slow contacts, at or below minSpeed, don't detonate, so rolling or resting bombs
 				// stay live.
-				if (velocity > minSpeed)
+				if (speed > minSpeed)
 				{
 					if (NetworkServer.active)
 					{
-						Detonate(velocity);
+						Detonate(speed);
 					}
 					else
 					{
-						CallCmdDetonate(velocity);
+						CallCmdDetonate(speed);
 					}
 					// Hidden at once so it cannot collide again while the server detonates.
 					gameObject.SetActive(false);
 					// Logged value is impact speed times 3.6.
-					log.info($"bomb impacted with v = {velocity * 3.6f:0}");
+					log.info($"bomb impacted with v = {speed * 3.6f:0}");
 				}
 			}
 		}
@@ -93,9 +93,9 @@ namespace ESF.Components
 			if (Util.HasEffectiveAuthority(netIdentity))
 			{
 				// reduce gravity when falling
-				float velocity = rigidBody.velocity.y;
-				if (velocity < 0f)
-					rigidBody.AddForce(new Vector3(0, -antiGravCoef * Mathf.Max(Physics.gravity.y, velocity), 0), ForceMode.Acceleration);
+				float verticalVelocity = rigidBody.velocity.y;
+				if (verticalVelocity < 0f)
+					rigidBody.AddForce(new Vector3(0, -antiGravCoef * Mathf.Max(Physics.gravity.y, verticalVelocity), 0), ForceMode.Acceleration);
 			}
 		}
 

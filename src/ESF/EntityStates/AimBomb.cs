@@ -40,7 +40,7 @@ namespace ESF.EntityStates {
 		private struct CalcPathJob: IJob {
 			private readonly float3 v0;
 			private readonly float3 x0;
-			private readonly float m;
+			private readonly float antiGravCoef;
 			private readonly float dt;
 			private readonly float3 gravity;
 			private NativeArray<float3> pathPositions;
@@ -48,7 +48,7 @@ namespace ESF.EntityStates {
 				x0 = initialPosition;
 				v0 = velocity;
 
-				m = antiGravCoef;
+				this.antiGravCoef = antiGravCoef;
 				// Read here on the main thread because the job cannot query Time or Physics.
 				dt = Time.fixedDeltaTime;
 				gravity = Physics.gravity;
@@ -68,7 +68,7 @@ namespace ESF.EntityStates {
 					if(currentVelocity.y < 0){
 						// The max caps the braking term at peak gravity, so a very fast fall is
 						// braked no harder than it would be at that speed.
-						antiGrav.y = dt*m*math.max(peakGravForce, currentVelocity.y);
+						antiGrav.y = dt*antiGravCoef*math.max(peakGravForce, currentVelocity.y);
 						currentVelocity += gravityTick - antiGrav;
 					} else {
 						currentVelocity += gravityTick;
@@ -109,7 +109,7 @@ namespace ESF.EntityStates {
 			base.OnExit();
 		}
 
-		static readonly ConfigVar<float> bombDaamge = new ConfigVar<float>("bomb", "damage", 22);
+		static readonly ConfigVar<float> bombDamage = new ConfigVar<float>("bomb", "damage", 22);
 
 		public override void Update(){
 			base.Update();
@@ -140,7 +140,7 @@ namespace ESF.EntityStates {
 					position = bombBay.position,
 					rotation = bombBay.rotation,
 					owner = gameObject,
-					damage = damageStat*bombDaamge,
+					damage = damageStat*bombDamage,
 					force = 100,
 					crit = RollCrit()
 				});

@@ -53,7 +53,7 @@ namespace ESF.EntityStates {
 					maxSpread = spread,
 					muzzleName = esfController.muzzleName,
 					tracerEffectPrefab = tracerPrefab,
-					hitCallback = new BulletAttack.HitCallback(HitCallback)
+					hitCallback = HitCallback
 				};
 				blastAttack = new BlastAttack() {
 					baseForce = 100f,

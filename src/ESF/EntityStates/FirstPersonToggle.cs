@@ -53,7 +53,7 @@ namespace ESF.EntityStates {
 			cameraTargetParams.cameraPivotTransform = esf.firstPersonPivot;
 			cameraParamsOverrideHandle = cameraTargetParams.AddParamsOverride(new CameraTargetParams.CameraParamsOverrideRequest {
 				cameraParamsData = cameraParams.data,
-				priority = 1f
+				priority = cameraOverridePriority
 			}, transitionDuration);
 		}
 		private void EndScopeParamsOverride(float transitionDuration) {

@@ -125,8 +125,8 @@ namespace ESF.EntityStates {
 		}
 		private void PlayEffects() {
 			AkSoundEngine.PostEvent("lanrania_esf_phase_skimmer", gameObject);
-			Transform transform;
-			if((transform = GetModelTransform()) && transform.TryGetComponent(out CharacterModel characterModel)) {
+			Transform modelTransform;
+			if((modelTransform = GetModelTransform()) && modelTransform.TryGetComponent(out CharacterModel characterModel)) {
 				temporaryOverlay = TemporaryOverlayManager.AddOverlay(gameObject);
 				temporaryOverlay.duration = 0.25f;
 				temporaryOverlay.originalMaterial = effectMaterial;
@@ -159,17 +159,17 @@ namespace ESF.EntityStates {
 		/// </summary>
 		public override void OnSerialize(NetworkWriter writer) {
 			base.OnSerialize(writer);
-			CharacterNetworkTransform component = GetComponent<CharacterNetworkTransform>();
-			component.newestNetSnapshot = component.BuildSnapshot();
+			CharacterNetworkTransform networkTransform = GetComponent<CharacterNetworkTransform>();
+			networkTransform.newestNetSnapshot = networkTransform.BuildSnapshot();
 			writer.Write(new CharacterNetworkTransformManager.CharacterUpdateMessage {
 				gameObject = gameObject,
-				newPosition = component.newestNetSnapshot.position,
-				aimDirection = component.newestNetSnapshot.aimDirection,
-				moveVector = component.newestNetSnapshot.moveVector,
-				rotation = component.newestNetSnapshot.rotation,
-				isGrounded = component.newestNetSnapshot.isGrounded,
-				timestamp = component.newestNetSnapshot.serverTime,
-				groundNormal = component.newestNetSnapshot.groundNormal
+				newPosition = networkTransform.newestNetSnapshot.position,
+				aimDirection = networkTransform.newestNetSnapshot.aimDirection,
+				moveVector = networkTransform.newestNetSnapshot.moveVector,
+				rotation = networkTransform.newestNetSnapshot.rotation,
+				isGrounded = networkTransform.newestNetSnapshot.isGrounded,
+				timestamp = networkTransform.newestNetSnapshot.serverTime,
+				groundNormal = networkTransform.newestNetSnapshot.groundNormal
 			});
 		}
 		public override void OnDeserialize(NetworkReader reader) {
@@ -192,9 +192,9 @@ namespace ESF.EntityStates {
 				// interpolation clock.
 				snapshot.serverTime += PlatformSystems.networkManager.filteredClientRttFixed;
 			}
-			CharacterNetworkTransform component = GetComponent<CharacterNetworkTransform>();
-			component.snapshots.Clear();
-			component.PushSnapshot(snapshot);
+			CharacterNetworkTransform networkTransform = GetComponent<CharacterNetworkTransform>();
+			networkTransform.snapshots.Clear();
+			networkTransform.PushSnapshot(snapshot);
 		}
 	}
 }

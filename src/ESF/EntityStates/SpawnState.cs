@@ -14,10 +14,10 @@ namespace ESF.EntityStates {
 				characterBody.AddTimedBuff(RoR2Content.Buffs.HiddenInvincibility, 3f);
 			}
 			TeleportOutController.AddTPOutEffect(gameObject.GetComponentInChildren<CharacterModel>(), 1f, 0f, SpawnTeleporterState.initialDelay);
-			GameObject sTEffectPrefab = Run.instance.GetTeleportEffectPrefab(gameObject);
-			if (sTEffectPrefab) {
+			GameObject teleportEffectPrefab = Run.instance.GetTeleportEffectPrefab(gameObject);
+			if (teleportEffectPrefab) {
 				// Not transmitted, since each peer runs this state itself.
-				EffectManager.SimpleEffect(sTEffectPrefab, base.transform.position, Quaternion.identity, transmit: false);
+				EffectManager.SimpleEffect(teleportEffectPrefab, base.transform.position, Quaternion.identity, transmit: false);
 			}
 			Util.PlaySound(SpawnTeleporterState.soundString, gameObject);
 		}
