@@ -83,17 +83,17 @@ namespace ESF
 
         static IEnumerator DoBody()
         {
-            AsyncOperationHandle<GameObject> effect = Addressables.LoadAssetAsync<GameObject>("RoR2/Base/UI/StandardCrosshair.prefab");
+            AsyncOperationHandle<GameObject> crosshair = Addressables.LoadAssetAsync<GameObject>("RoR2/Base/UI/StandardCrosshair.prefab");
             AsyncOperationHandle<Shader> cloudshader = Addressables.LoadAssetAsync<Shader>("RoR2/Base/Shaders/HGIntersectionCloudRemap.shader");
             AssetBundleRequest matphase = assetBundle.LoadAssetAsync<Material>("matPhaseJump-Stubbed");
 
-            yield return effect;
+            yield return crosshair;
             yield return cloudshader;
             yield return matphase;
 
             // The body is looked up by name, so renaming ESFBody in the bundle breaks this lookup
             // and SetBodyIndex.
-            contentPack.bodyPrefabs.Find("ESFBody").GetComponent<CharacterBody>()._defaultCrosshairPrefab = effect.Result;
+            contentPack.bodyPrefabs.Find("ESFBody").GetComponent<CharacterBody>()._defaultCrosshairPrefab = crosshair.Result;
 
             ((Material)matphase.asset).shader = cloudshader.Result;
         }
@@ -140,9 +140,9 @@ namespace ESF
             // below, so nothing is registered twice.
             ScytheLaserFire.tracerPrefab = contentPack.effectDefs.Find("TracerScythe").prefab;
 
-            Material newRcMat = new(tracer.Result.GetComponent<LineRenderer>().material);
-            ScytheLaserFire.tracerPrefab.GetComponent<LineRenderer>().material = newRcMat;
-            newRcMat.EnableKeyword("_DisableRemapOn");
+            Material tracerMaterial = new(tracer.Result.GetComponent<LineRenderer>().material);
+            ScytheLaserFire.tracerPrefab.GetComponent<LineRenderer>().material = tracerMaterial;
+            tracerMaterial.EnableKeyword("_DisableRemapOn");
 
             contentPack.effectDefs.Add(new EffectDef[]
             {
@@ -159,12 +159,12 @@ namespace ESF
             yield return effect;
 
             GameObject velocity_bomb_shockwave = Utilities.CreatePrefab(effect.Result, "VelocityBombShockwave");
-            ParticleSystem.SizeOverLifetimeModule overlifetime = velocity_bomb_shockwave.transform.Find("Sphere").GetComponent<ParticleSystem>().sizeOverLifetime;
-            ParticleSystem.MinMaxCurve mode = overlifetime.size;
+            ParticleSystem.SizeOverLifetimeModule sizeOverLifetime = velocity_bomb_shockwave.transform.Find("Sphere").GetComponent<ParticleSystem>().sizeOverLifetime;
+            ParticleSystem.MinMaxCurve size = sizeOverLifetime.size;
             // The sphere reaches full size at 0.6% of its lifetime, so the shockwave appears at
             // full size almost at once.
-            mode.curve.keys = new Keyframe[] { new(0, 0), new(0.006f, 1) };
-            overlifetime.size = mode;
+            size.curve.keys = new Keyframe[] { new(0, 0), new(0.006f, 1) };
+            sizeOverLifetime.size = size;
 
             contentPack.projectilePrefabs.Find("VelocityBomb").GetComponent<ProjectileExplosion>().explosionEffect = velocity_bomb_shockwave;
             contentPack.effectDefs.Add(new EffectDef[] { new EffectDef(velocity_bomb_shockwave) });
@@ -176,11 +176,11 @@ namespace ESF
 
             yield return explosion;
 
-            HornetMissile horn = contentPack.projectilePrefabs.Find("Esf_HornetProjectile").GetComponent<HornetMissile>();
-            horn.explosion_effect = Utilities.CreatePrefab(explosion.Result, "HornetExplosion");
-            horn.explosion_effect.GetComponent<EffectComponent>().soundName = "lanrania_esf_explo_blast_small";
+            HornetMissile hornet = contentPack.projectilePrefabs.Find("Esf_HornetProjectile").GetComponent<HornetMissile>();
+            hornet.explosion_effect = Utilities.CreatePrefab(explosion.Result, "HornetExplosion");
+            hornet.explosion_effect.GetComponent<EffectComponent>().soundName = "lanrania_esf_explo_blast_small";
 
-            contentPack.effectDefs.Add(new EffectDef[] { new EffectDef(horn.explosion_effect) });
+            contentPack.effectDefs.Add(new EffectDef[] { new EffectDef(hornet.explosion_effect) });
         }
 
         static IEnumerator DoRiskOfOptions()

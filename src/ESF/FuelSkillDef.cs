@@ -19,14 +19,13 @@ namespace ESF
         public FuelProviderType fuelType;
 
         /// <summary>
-        /// Main and ForBonusOnly are combinations of the single-bit flags below. IgnoreFuelUsage is
-        /// bit 3, the extra 0b1000 in ForBonusOnly.
+        /// Main and ForBonusOnly are combinations of the single-bit flags below.
         /// </summary>
         [Flags] public enum FuelProviderType
         {
             None = 0b_0000_0000,
             Main = Base | CapacityAllStock,
-            ForBonusOnly = CapacityBonusOnly | 0b0_0000_1000,
+            ForBonusOnly = CapacityBonusOnly | IgnoreFuelUsage,
             Base = 1 << 0,
             CapacityAllStock = 1 << 1,
             CapacityBonusOnly = 1 << 2,

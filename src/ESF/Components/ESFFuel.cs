@@ -168,18 +168,17 @@ namespace ESF.Components
             if (overlayInstance)
             {
                 // With no capacity (fuelMax 0) the bar shows empty instead of dividing by zero.
-                var EnergyBarValue = fuelMax > 0 ? fuelCurrent / fuelMax : 0f;
-                frontImage.fillAmount = EnergyBarValue;
+                frontImage.fillAmount = fuelMax > 0 ? fuelCurrent / fuelMax : 0f;
                 frontImage.color = assignedSkillSlot?.IsReady() ?? false ? barActiveColor : barInactiveColor;
 
-                if (currentBarWidth != bonusCapacity)
+                if (barBonusCapacity != bonusCapacity)
                 {
-                    currentBarWidth = bonusCapacity;
+                    barBonusCapacity = bonusCapacity;
 
                     // Log scaling floored at the base width: bonus 0 gives the base width, bonus 1
                     // gives log(e) = 1 base width, and more bonus grows slowly.
                     overlayRectTransform.sizeDelta = 
-                        new(MathF.Max(1f, MathF.Log(currentBarWidth * ((float)Math.E - 1.0f) + 1.0f)) * barWidth, barHeight);
+                        new(MathF.Max(1f, MathF.Log(barBonusCapacity * ((float)Math.E - 1.0f) + 1.0f)) * barWidth, barHeight);
                 }
             }
         }
@@ -255,7 +254,7 @@ namespace ESF.Components
         /// <summary>
         /// Starts at 1 so the first step with a bonus of 0 still sets the bar size.
         /// </summary>
-        private float currentBarWidth = 1f;
+        private float barBonusCapacity = 1f;
 
         private void OnOverlayInstanceAdded(OverlayController controller, GameObject instance)
         {
