@@ -99,18 +99,18 @@ namespace Lanrania
         {
             while (hudsToUpdate.Count > 0)
             {
-                TextHud hudComp = hudsToUpdate.Dequeue();
+                TextHud textHud = hudsToUpdate.Dequeue();
                 // A disabled readout is dequeued and its pending text dropped. Nothing is built
                 // for it until a later UpdateText after it is enabled again.
-                if (hudComp.enabled)
+                if (textHud.enabled)
                 {
                     // This also rebuilds the object after Toggle_Changed or DestroyHUD has
                     // destroyed it, because Unity's == treats a destroyed object as null.
-                    if (hudComp.objhud == null)
-                        hudComp.InitHud();
-                    hudComp.textMesh.SetText(hudComp.textToUpdate, true);
+                    if (textHud.objhud == null)
+                        textHud.InitHud();
+                    textHud.textMesh.SetText(textHud.textToUpdate, true);
                 }
-                hudComp.textToUpdate = null;
+                textHud.textToUpdate = null;
             }
         }
         internal void DestroyHUD() => GameObject.Destroy(objhud);

@@ -64,13 +64,13 @@ namespace Lanrania.RoO
 
             // The sliders cover a 1920x1080 reference screen, offset so the whole dot stays
             // reachable.
-            Vector2 miMaxX = CalcMinMax(1920f, index: 0);
-            sliderX = BuildSlider("PositionX", miMaxX.x, miMaxX.y);
+            Vector2 minMaxX = CalcMinMax(1920f, index: 0);
+            sliderX = BuildSlider("PositionX", minMaxX.x, minMaxX.y);
             sliderX.formatString = "F0";
             sliderX.onValueChanged.AddListener(XChanged);
 
-            Vector2 miMaxY = CalcMinMax(1080f, index: 1);
-            sliderY = BuildSlider("PositionY", miMaxY.x, miMaxY.y);
+            Vector2 minMaxY = CalcMinMax(1080f, index: 1);
+            sliderY = BuildSlider("PositionY", minMaxY.x, minMaxY.y);
             sliderY.formatString = "F0";
             sliderY.onValueChanged.AddListener(YChanged);
 

@@ -90,10 +90,10 @@ namespace Lanrania.RoO
             // name appended.
             if (!Path.IsPathRooted(assetFolder))
                 assetFolder = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), assetFolder, "lanrania");
-            AssetBundle lanraniaDll = AssetBundle.LoadFromFile(assetFolder);
-            prefab = lanraniaDll.LoadAsset<GameObject>("TextHud Screen");
+            AssetBundle lanraniaBundle = AssetBundle.LoadFromFile(assetFolder);
+            prefab = lanraniaBundle.LoadAsset<GameObject>("TextHud Screen");
             // Passing false keeps the loaded prefab alive after the bundle is unloaded.
-            lanraniaDll.Unload(false);
+            lanraniaBundle.Unload(false);
         }
 
         /// <summary>
